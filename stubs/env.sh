@@ -1,0 +1,8 @@
+# Environment of a stand-in machine (see README): source it in the machine's folder, which is
+# also the programs' working directory. STANDIN_WINDOWS defaults to the current directory.
+_stubs="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
+export STANDIN_WINDOWS="${STANDIN_WINDOWS:-$PWD}"
+export MONO_REGISTRY_PATH="$STANDIN_WINDOWS/registry"
+export PATH="$_stubs/bin:$_stubs/../.tools:$PATH"
+export PSModulePath="$_stubs/powershell"
+unset _stubs

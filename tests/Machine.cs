@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Tests
+{
+    /// <summary>A stand-in machine in a temp folder (see DESIGN): its registry, its files, and the
+    /// programs run in it as a user runs them, after sourcing stubs/env.sh.</summary>
+    internal sealed class Machine : IDisposable
+    {
+        public static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string RepoRoot = FindRepoRoot();
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
+        private readonly List<string> outside = new List<string>();
+
+        public Machine() => Directory.CreateDirectory(Path.Combine(Root, "registry"));
+
+        private static string FindRepoRoot()
+        {
+            var dir = new DirectoryInfo(BinDir);
+            while (!File.Exists(Path.Combine(dir.FullName, "DORVETRO.slnx"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        // Mono keeps a key as a folder (its name lowercased) holding values.xml.
+        public string KeyDir(string key) => Path.Combine(Root, "registry", "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
+        public bool KeyExists(string key) => Directory.Exists(KeyDir(key));
+
+        public void SetValue(string key, string name, string value)
+        {
+            Directory.CreateDirectory(KeyDir(key));
+            var file = Path.Combine(KeyDir(key), "values.xml");
+            var doc = File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement("values"));
+            doc.Root.Elements().Where(v => (string)v.Attribute("name") == name).Remove();
+            doc.Root.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", "string"), value));
+            doc.Save(file);
+        }
+
+        public string GetValue(string key, string name)
+        {
+            var file = Path.Combine(KeyDir(key), "values.xml");
+            return File.Exists(file) ? XDocument.Load(file).Root.Elements().Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault() : null;
+        }
+
+        /// <summary>A folder outside the machine (as ProgramData under Mono); removed on dispose.</summary>
+        public string Outside(string path)
+        {
+            outside.Add(path);
+            return path;
+        }
+
+        /// <summary>Runs a program of the build under Mono in the machine; args in shell syntax.</summary>
+        public (int ExitCode, string Output) Run(string exe, string args, string input = "")
+        {
+            var psi = new ProcessStartInfo("bash")
+            {
+                Arguments = "-c '. \"$REPO/stubs/env.sh\" && eval \"$RUN_COMMAND\" 2>&1'",
+                WorkingDirectory = Root,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            psi.EnvironmentVariables["STANDIN_WINDOWS"] = Root;
+            psi.EnvironmentVariables["REPO"] = RepoRoot;
+            psi.EnvironmentVariables["RUN_COMMAND"] = "exec mono '" + Path.Combine(BinDir, exe) + "' " + args;
+            using (var p = Process.Start(psi))
+            {
+                p.StandardInput.Write(input);
+                p.StandardInput.Close();
+                var output = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(300000)) { p.Kill(); throw new TimeoutException(exe + " " + args); }
+                return (p.ExitCode, output.Result);
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (var path in outside.Where(Directory.Exists)) Directory.Delete(path, true);
+            Directory.Delete(Root, true);
+        }
+    }
+}
