@@ -66,7 +66,6 @@ namespace Windows.ApplicationModel
     public struct PackageVersion
     {
         public ushort Major, Minor, Build, Revision;
-        public override string ToString() => $"{Major}.{Minor}.{Build}.{Revision}";
     }
 
     public class PackageId
