@@ -718,7 +718,7 @@ namespace WinUtils
 			var sysFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
 
 			// Validate powershell path contains system32 folder (@pwshPath)
-			int exitCode = ExecProcess("powershell.exe", $"-NoProfile -ExecutionPolicy ByPass -Command & {{ $psPath = (Get-Command powershell).Definition; Write-Output \"pwshPath:$psPath\"; if($psPath.ToLower().Contains('{sysFolder.ToLower()}')) {{ exit 0 }} else {{ exit 1 }} }}", sysFolder, null, null, true);
+			int exitCode = ExecProcess("powershell.exe", $"-NoProfile -ExecutionPolicy ByPass -Command \"& {{ $psPath = (Get-Command powershell).Definition; Write-Output \\\"pwshPath:$psPath\\\"; if($psPath.ToLower().Contains('{sysFolder.ToLower()}')) {{ exit 0 }} else {{ exit 1 }} }}\"", sysFolder, null, null, true);
 			bool pwshPathValid = exitCode == 0;
 			return pwshPathValid;
 		}
