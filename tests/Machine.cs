@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Xml.Linq;
+using Microsoft.Win32;
 
 namespace Tests
 {
@@ -15,13 +17,36 @@ namespace Tests
         public static readonly string RepoRoot = FindRepoRoot();
         public readonly string Root = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
         private readonly List<string> outside = new List<string>();
+        private readonly List<string> keys = new List<string>();
 
-        public Machine() => Directory.CreateDirectory(Path.Combine(Root, "registry"));
+        static Machine()
+        {
+            // What stubs/env.sh sets, for the code called in this process and what it starts.
+            Environment.SetEnvironmentVariable("PATH", RepoRoot + "/stubs/bin:" + RepoRoot + "/.tools:" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PSModulePath", RepoRoot + "/stubs/powershell");
+            // Mono reads the registry's folder once, so this process keeps one; tests remove their keys.
+            var registry = Path.Combine(Path.GetTempPath(), "standin-registry-" + Process.GetCurrentProcess().Id);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => { if (Directory.Exists(registry)) Directory.Delete(registry, true); };
+        }
+
+        /// <summary>Makes the machine, and points this process at it (STANDIN_WINDOWS, working directory).</summary>
+        public Machine()
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "registry"));
+            Directory.CreateDirectory(Path.Combine(Root, "INF"));
+            symlink("INF", Path.Combine(Root, "\\INF")); // for code that writes Windows + "\\INF"
+            Environment.SetEnvironmentVariable("STANDIN_WINDOWS", Root);
+            Directory.SetCurrentDirectory(Root);
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int symlink(string target, string link);
 
         private static string FindRepoRoot()
         {
             var dir = new DirectoryInfo(BinDir);
-            while (!File.Exists(Path.Combine(dir.FullName, "DORVETRO.slnx"))) dir = dir.Parent;
+            while (!System.IO.File.Exists(Path.Combine(dir.FullName, "DORVETRO.slnx"))) dir = dir.Parent;
             return dir.FullName;
         }
 
@@ -33,7 +58,7 @@ namespace Tests
         {
             Directory.CreateDirectory(KeyDir(key));
             var file = Path.Combine(KeyDir(key), "values.xml");
-            var doc = File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement("values"));
+            var doc = System.IO.File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement("values"));
             doc.Root.Elements().Where(v => (string)v.Attribute("name") == name).Remove();
             doc.Root.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", "string"), value));
             doc.Save(file);
@@ -42,8 +67,33 @@ namespace Tests
         public string GetValue(string key, string name)
         {
             var file = Path.Combine(KeyDir(key), "values.xml");
-            return File.Exists(file) ? XDocument.Load(file).Root.Elements().Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault() : null;
+            return System.IO.File.Exists(file) ? XDocument.Load(file).Root.Elements().Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault() : null;
         }
+
+        /// <summary>A key of this process's registry, removed on dispose.</summary>
+        public RegistryKey Key(string path)
+        {
+            keys.Add(path);
+            return Registry.LocalMachine.CreateSubKey(path);
+        }
+
+        /// <summary>Writes a file of the machine; returns its full path.</summary>
+        public string File(string path, string text)
+        {
+            var full = Path.Combine(Root, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(full));
+            System.IO.File.WriteAllText(full, text);
+            return full;
+        }
+
+        /// <summary>A published INF and its driver-store original (the same bytes).</summary>
+        public void PublishInf(string published, string original, string text)
+        {
+            File(Path.Combine("INF", published), text);
+            File(Path.Combine("DriverStore", "FileRepository", original + "_amd64_" + published.Replace(".inf", ""), original), text);
+        }
+
+        public string Read(string path) => System.IO.File.ReadAllText(Path.Combine(Root, path));
 
         /// <summary>A folder outside the machine (as ProgramData under Mono); removed on dispose.</summary>
         public string Outside(string path)
@@ -78,6 +128,8 @@ namespace Tests
 
         public void Dispose()
         {
+            foreach (var key in keys) Registry.LocalMachine.DeleteSubKeyTree(key, false);
+            Directory.SetCurrentDirectory(BinDir);
             foreach (var path in outside.Where(Directory.Exists)) Directory.Delete(path, true);
             Directory.Delete(Root, true);
         }
