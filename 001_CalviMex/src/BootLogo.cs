@@ -53,7 +53,7 @@ namespace CalviMex
             return l;
         }
 
-        public static int ExecuteProcess(string exePath, string exeArgs, string workingDir, DataReceivedDelegate outputDataFunction = null, DataReceivedDelegate errorDataFunction = null, bool wait = true)
+        public static int ExecuteProcess(string exePath, string exeArgs, string workingDir, DataReceivedDelegate outputDataFunction = null, DataReceivedDelegate errorDataFunction = null, bool waitForExit = true)
         {
             // These static buffers are reset on every call and shared by all callers, so
             // concurrent calls overwrite each other's output.
@@ -82,9 +82,9 @@ namespace CalviMex
                 // one pipe cannot block while the other is being read.
                 proc.BeginOutputReadLine();
                 proc.BeginErrorReadLine();
-                // With wait false, ExitCode is read while the process may still be running, which
+                // With waitForExit false, ExitCode is read while the process may still be running, which
                 // makes the Process property throw InvalidOperationException.
-                if (wait) proc.WaitForExit();
+                if (waitForExit) proc.WaitForExit();
                 return proc.ExitCode;
             }
         }

@@ -17,6 +17,7 @@ using System.Text;
 using System.Runtime.Serialization.Json;
 using System.Threading;
 using System.Text.RegularExpressions;
+using InfInfo = WinUtils.Utils.InfInfo;
 
 namespace CalviMex
 {
