@@ -25,9 +25,9 @@ namespace Tests
             Environment.SetEnvironmentVariable("PATH", RepoRoot + "/stubs/bin:" + RepoRoot + "/.tools:" + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("PSModulePath", RepoRoot + "/stubs/powershell");
             // Mono reads the registry's folder once, so this process keeps one; tests remove their keys.
-            var registry = Path.Combine(Path.GetTempPath(), "standin-registry-" + Process.GetCurrentProcess().Id);
+            var registry = Path.Combine(BinDir, "registry");
+            if (Directory.Exists(registry)) Directory.Delete(registry, true);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => { if (Directory.Exists(registry)) Directory.Delete(registry, true); };
         }
 
         /// <summary>Makes the machine, and points this process at it (STANDIN_WINDOWS, working directory).</summary>
@@ -42,6 +42,8 @@ namespace Tests
 
         [DllImport("libc", SetLastError = true)]
         private static extern int symlink(string target, string link);
+        [DllImport("libc", SetLastError = true)]
+        private static extern int chmod(string path, int mode);
 
         private static string FindRepoRoot()
         {
@@ -86,6 +88,14 @@ namespace Tests
             return full;
         }
 
+        /// <summary>Writes a program (a script) of the machine; returns its full path.</summary>
+        public string Executable(string path, string text)
+        {
+            var full = File(path, text);
+            chmod(full, 0x1ED); // rwxr-xr-x
+            return full;
+        }
+
         /// <summary>A published INF and its driver-store original (the same bytes).</summary>
         public void PublishInf(string published, string original, string text)
         {
@@ -95,10 +105,13 @@ namespace Tests
 
         public string Read(string path) => System.IO.File.ReadAllText(Path.Combine(Root, path));
 
-        /// <summary>A folder outside the machine (as ProgramData under Mono); removed on dispose.</summary>
+        /// <summary>A folder outside the machine (as ProgramData under Mono); it and the parents it
+        /// needs that are not there yet are removed on dispose.</summary>
         public string Outside(string path)
         {
-            outside.Add(path);
+            var top = path;
+            while (!Directory.Exists(Path.GetDirectoryName(top))) top = Path.GetDirectoryName(top);
+            outside.Add(top);
             return path;
         }
 

@@ -1775,7 +1775,7 @@ namespace CalviMex
             Log.Write($"{pnpDeviceInfo.OriginalInf}\n", EventLogEntryType.Information);
             // The device is removed by its instance id. pnputil reports 3010 when a reboot is
             // needed.
-            ExitCode = Utils.ExecuteProcess(folderPath, $"/remove-device /instanceId {pnpDeviceInfo.Data.InstanceId}", workingDir, Utils.OutputDataReceived, Utils.ErrorDataReceived, waitForExit: true);
+            ExitCode = Utils.ExecuteProcess(folderPath, $"/remove-device /instanceId \"{pnpDeviceInfo.Data.InstanceId}\"", workingDir, Utils.OutputDataReceived, Utils.ErrorDataReceived, waitForExit: true);
             Log.Write($"{Utils.OutputData}", EventLogEntryType.Information);
             Log.Write($"{Utils.ErrorData}", EventLogEntryType.Information);
             Log.Write($"pnputil exitCode:{ExitCode}", EventLogEntryType.Information);

@@ -116,8 +116,10 @@ namespace CalviMex
                 int foundArgIndex = argsList.IndexOf(foundArg);
                 if (foundArgIndex != -1 && foundArgIndex + 1 < argsList.Count)
                 {
-                    if (!argsList[foundArgIndex + 1].StartsWith("-") && !argsList[foundArgIndex + 1].StartsWith("/"))
-                        ret = argsList[foundArgIndex + 1];
+                    // A switch is -Name or /Name; an absolute path such as /tmp/setup.exe is a value.
+                    string next = argsList[foundArgIndex + 1];
+                    if (!next.StartsWith("-") && !(next.StartsWith("/") && next.IndexOf('/', 1) < 0))
+                        ret = next;
                 }
             }
             return ret;
