@@ -399,7 +399,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PackageIsAddedFoundCheckedAndRemoved()
+        public async System.Threading.Tasks.Task PackageIsAddedFoundCheckedAndRemoved()
         {
             var file = Package(machine.Root, "client.appx", "DORVETROSpatialAudioClient", "1.4.3.0");
             Utils.AddAppxPackage(file);
@@ -419,7 +419,7 @@ namespace Tests
             Assert.Contains("Name                 DORVETROSpatialAudioClient\n", console.ToString());
             Assert.Contains("Version              Major    : 1\n                     Minor    : 4\n", console.ToString());
 
-            Utils.RemoveAppxPackageAsync("DORVETROSpatialAudioClient").Wait();
+            await Utils.RemoveAppxPackageAsync("DORVETROSpatialAudioClient");
             Assert.False(Utils.AppxPackageExists("DORVETROSpatialAudioClient"));
             Assert.False(Directory.Exists(Path.Combine(machine.Root, "WindowsApps", package.Id.FullName)));
             Assert.Contains(log, l => l.StartsWith("-test: RemoveAppxPackageAsync: Package DORVETROSpatialAudioClient_1.4.3.0_x64__"));

@@ -8,9 +8,9 @@ namespace DORVETRO
 {
     internal class DeviceRecord
     {
-        public string InstanceId = "", FriendlyName = "", Manufacturer = "", Class = "", Problem, Parent = "";
+        public string InstanceId = "", FriendlyName = "", Manufacturer = "", Class = "", Problem = null, Parent = "";
         public string DriverInfPath = "", DriverProvider = "", DriverVersion = "", DriverDate = "", DriverName = "";
-        public bool Present;
+        public bool Present = false;
         public string[] HardwareIds = new string[0];
         public List<ExtensionInfRecord> ExtensionInfs = new List<ExtensionInfRecord>();
     }
