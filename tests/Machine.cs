@@ -35,7 +35,7 @@ namespace Tests
         {
             Directory.CreateDirectory(Path.Combine(Root, "registry"));
             Directory.CreateDirectory(Path.Combine(Root, "INF"));
-            symlink("INF", Path.Combine(Root, "\\INF")); // for code that writes Windows + "\\INF"
+            Link("\\INF", "INF"); // for code that writes Windows + "\\INF"
             Environment.SetEnvironmentVariable("STANDIN_WINDOWS", Root);
             Directory.SetCurrentDirectory(Root);
         }
@@ -87,6 +87,10 @@ namespace Tests
             System.IO.File.WriteAllText(full, text);
             return full;
         }
+
+        /// <summary>A link of the machine, for a path the code writes with a backslash, which Mono
+        /// keeps in a file name but reads as a separator in a program it starts.</summary>
+        public void Link(string link, string target) => symlink(target, Path.Combine(Root, link));
 
         /// <summary>Writes a program (a script) of the machine; returns its full path.</summary>
         public string Executable(string path, string text)

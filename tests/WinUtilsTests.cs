@@ -292,6 +292,27 @@ namespace Tests
             Assert.All(devices, d => Assert.Equal(new DateTime(2024, 5, 4), d.DriverDate));
         }
 
+        [Fact]
+        public void DevconRunsOnlyWhenItsSignatureIsTrusted()
+        {
+            Certificates.Root(machine.Root, "root");
+            Certificates.Leaf(machine.Root, "microsoft", "Microsoft Windows", "root");
+            File.Copy(Path.Combine(machine.Root, "root.pem"), Path.Combine(machine.Root, "roots.pem"));
+            // The code names the program devconPath + "\\devcon_amd64.exe"; a placeholder PE stands in.
+            var tools = Path.Combine(machine.Root, "tools");
+            var devcon = tools + "\\devcon_amd64.exe";
+            Directory.CreateDirectory(tools);
+            machine.Link("tools\\devcon_amd64.exe", "tools/devcon_amd64.exe");
+            Utils.Devcon(tools, remove: true, rescan: false);
+            Assert.Contains($"-test: Devcon {devcon} signature invalid", log);
+
+            Certificates.SignFile(machine.Root, "microsoft", Path.Combine(Machine.BinDir, "InstallerCleaner.exe"), Path.Combine(tools, "devcon_amd64.exe"));
+            Utils.Devcon(tools, remove: true, rescan: true);
+            Assert.Contains($"-test: Devcon: Found DeviceID: {Realtek}", log);
+            Assert.Contains($"-test: ExecProcess exePath:{devcon} exeArgs:remove \"{Realtek}\" workingDir:", log);
+            Assert.Contains(log, l => l.StartsWith("-test: stdout: DORVETRO Installer Cleaner"));
+        }
+
         // W6
         [Fact]
         public void InfSectionsAndExtensionInfs()

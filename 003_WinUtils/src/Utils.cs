@@ -2077,7 +2077,7 @@ namespace WinUtils
 						logWrite($"Devcon: Found DeviceID: {deviceInfo[0].DeviceID}");
 						// Only the first device that uses the driver is removed, even when more
 						// than one is listed.
-						ExecProcess($"{devconPath}\\devcon_amd64.exe", $"remove {deviceInfo[0].DeviceID}", null);
+						ExecProcess($"{devconPath}\\devcon_amd64.exe", $"remove \"{deviceInfo[0].DeviceID}\"", null);
 					}
 				}
 				else if (rescan)
