@@ -81,6 +81,17 @@ namespace Tests
             return full;
         }
 
+        [Fact]
+        public void NoArgumentsOrHelpPrintTheUsage()
+        {
+            foreach (var args in new[] { "", "'/?'" })
+            {
+                var (code, output) = Run(args);
+                Assert.Equal(0, code);
+                Assert.StartsWith("Usage: DORVETROInstallView.exe [search options] [-Remove]", output);
+            }
+        }
+
         // V1
         [Fact]
         public void SearchLogsEveryKindOfItem()
