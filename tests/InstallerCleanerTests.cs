@@ -31,6 +31,9 @@ namespace Tests
         {
             machine.SetValue(Uninstall + A, "DisplayName", "DORVETRO Spatial Audio");
             machine.SetValue(Uninstall + A, "DisplayVersion", "1.2.3");
+            machine.SetValue(Uninstall + A, "EstimatedSize", "4096", "int");
+            machine.SetValue(Uninstall + A, "InstallTime", "132000000000000000", "qword");
+            machine.SetValue(Uninstall + A, "Signature", "AQL/", "bytearray");
             machine.SetValue(UserData + @"Products\" + ACompressed + @"\InstallProperties", "DisplayName", "DORVETRO Spatial Audio");
             machine.SetValue(UserData + @"Features\" + ACompressed, "Main", "");
             machine.SetValue(UserData + @"Components\0123456789ABCDEF0123456789ABCDEF", ACompressed, @"C:\x.dll");
@@ -115,8 +118,12 @@ namespace Tests
             Assert.Equal(0, code);
             Assert.Contains("reg import exit code: 0", output);
             Assert.All(AKeys, k => Assert.True(machine.KeyExists(k), k));
-            Assert.Equal("1.2.3", machine.GetValue(Uninstall + A, "DisplayVersion"));
-            Assert.Equal(@"C:\x.dll", machine.GetValue(UserData + @"Components\0123456789ABCDEF0123456789ABCDEF", ACompressed));
+            // Each kind of value comes back as the kind it was.
+            Assert.Equal("string:1.2.3", machine.GetValue(Uninstall + A, "DisplayVersion"));
+            Assert.Equal("int:4096", machine.GetValue(Uninstall + A, "EstimatedSize"));
+            Assert.Equal("qword:132000000000000000", machine.GetValue(Uninstall + A, "InstallTime"));
+            Assert.Equal("bytearray:AQL/", machine.GetValue(Uninstall + A, "Signature"));
+            Assert.Equal(@"string:C:\x.dll", machine.GetValue(UserData + @"Components\0123456789ABCDEF0123456789ABCDEF", ACompressed));
             Assert.Equal("msi", File.ReadAllText(Path.Combine(packageCache, "setup.msi")));
         }
 

@@ -56,20 +56,22 @@ namespace Tests
         public string KeyDir(string key) => Path.Combine(Root, "registry", "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
         public bool KeyExists(string key) => Directory.Exists(KeyDir(key));
 
-        public void SetValue(string key, string name, string value)
+        /// <summary>A value in Mono's form: type "string", "int" (DWORD), "qword", "bytearray" (base64).</summary>
+        public void SetValue(string key, string name, string value, string type = "string")
         {
             Directory.CreateDirectory(KeyDir(key));
             var file = Path.Combine(KeyDir(key), "values.xml");
             var doc = System.IO.File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement("values"));
             doc.Root.Elements().Where(v => (string)v.Attribute("name") == name).Remove();
-            doc.Root.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", "string"), value));
+            doc.Root.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", type), value));
             doc.Save(file);
         }
 
+        /// <summary>A value as "type:text", in Mono's form.</summary>
         public string GetValue(string key, string name)
         {
             var file = Path.Combine(KeyDir(key), "values.xml");
-            return System.IO.File.Exists(file) ? XDocument.Load(file).Root.Elements().Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault() : null;
+            return System.IO.File.Exists(file) ? XDocument.Load(file).Root.Elements().Where(v => (string)v.Attribute("name") == name).Select(v => (string)v.Attribute("type") + ":" + v.Value).FirstOrDefault() : null;
         }
 
         /// <summary>A key of this process's registry, removed on dispose.</summary>
