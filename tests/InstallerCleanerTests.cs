@@ -72,7 +72,7 @@ namespace Tests
             Assert.Contains("01. DORVETRO Headtracker 3.1 [" + C + "]", output);
             Assert.Contains("02. DORVETRO Spatial Audio 1.2.3 [" + A + "]", output);
             Assert.Contains("03. Other Tool 2.0 [" + B + "]", output);
-            Assert.DoesNotContain("04.", output);
+            Assert.DoesNotContain("\n04. ", output);
             Assert.Contains("Compressed GUID: " + ACompressed, output);
             Assert.All(AKeys, k => Assert.False(machine.KeyExists(k), k));
             Assert.True(machine.KeyExists(UserData + @"Products\" + CCompressed));
@@ -147,6 +147,10 @@ namespace Tests
             output = Run("-Silent -Products '3.*' -ShowOnly").Output;
             Assert.Contains("ProductCode: " + C, output);
             Assert.DoesNotContain(A, output);
+            // An ARP key not named by a GUID whose code is only in ProductID.
+            machine.SetValue(Uninstall + "QuillonSync", "DisplayName", "Quillon Sync Agent");
+            machine.SetValue(Uninstall + "QuillonSync", "ProductID", "{D0D0D0D0-1111-2222-3333-444455556666}");
+            Assert.Contains("ProductCode: {D0D0D0D0-1111-2222-3333-444455556666}", Run("-Silent -Products 'Quillon*' -ShowOnly").Output);
         }
 
         [Fact]

@@ -375,7 +375,7 @@ namespace InstallerCleaner
                                     else
                                     {
                                         // some ARP keys store ProductCode under value "ProductCode" or "ProductID"
-                                        productCode = Convert.ToString(sk.GetValue("ProductCode", null)) ?? Convert.ToString(sk.GetValue("ProductID", null));
+                                        productCode = (sk.GetValue("ProductCode", null) ?? sk.GetValue("ProductID", null))?.ToString();
                                     }
 
                                     if (string.IsNullOrEmpty(productCode)) continue;
