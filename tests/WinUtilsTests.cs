@@ -35,9 +35,9 @@ namespace Tests
     ""HardwareIds"": [ ""HDAUDIO\\FUNC_01&VEN_10EC&DEV_0287&SUBSYS_1028087C&REV_1000"" ], ""DriverInfPath"": ""oem3.inf"", ""DriverProvider"": ""Realtek"", ""DriverName"": ""RTKVHD64.sys"", ""DriverVersion"": ""6.0.9500.1"" },
   { ""InstanceId"": ""DISPLAY\\DEL40B7\\5&1"", ""FriendlyName"": ""Dell Monitor"", ""Class"": ""Monitor"", ""Present"": true, ""HardwareIds"": [ ""MONITOR\\DEL40B7"" ] }
 ]";
-        const string ApoInf = "[version]\nSignature=\"$WINDOWS NT$\"\nClass=SoftwareComponent\nClassGuid={5c4c3332-344d-483c-8739-259e934c9cc8}\nProvider=%Mfg%\nCatalogFile=dorvetroapo.cat\nDriverVer=05/04/2024,1.2.0.0\n"
+        const string ApoInf = "[Version]\nSignature=\"$WINDOWS NT$\"\nClass=SoftwareComponent\nClassGuid={5c4c3332-344d-483c-8739-259e934c9cc8}\nProvider=%Mfg%\nCatalogFile=dorvetroapo.cat\nDriverVer=05/04/2024,1.2.0.0\n"
             + "[Manufacturer]\n%Mfg% = DORVETRO, NTamd64\n[DORVETRO.NTamd64]\n%Apo% = ApoInstall, SWD\\DRIVERENUM\\DORVETRO_APO ; the APO\n[Strings]\nMfg = \"DORVETRO Ltd.\"\nApo = \"DORVETRO APO\"\n";
-        const string ExtInf = "[version]\nSignature=\"$WINDOWS NT$\"\nClass=Extension\nClassGuid={e2f84ce7-8efa-411c-aa69-97454ca4cb57}\nExtensionId={11111111-2222-3333-4444-555555555555}\nProvider=%Mfg%\nCatalogFile=dorvetroext.cat\nDriverVer=05/04/2024,1.2.0.0\n"
+        const string ExtInf = "[Version]\nSignature=\"$WINDOWS NT$\"\nClass=Extension\nClassGuid={e2f84ce7-8efa-411c-aa69-97454ca4cb57}\nExtensionId={11111111-2222-3333-4444-555555555555}\nProvider=%Mfg%\nCatalogFile=dorvetroext.cat\nDriverVer=05/04/2024,1.2.0.0\n"
             + "[Manufacturer]\n%Mfg% = DORVETRO, NTamd64\n[DORVETRO.NTamd64]\n%Dev% = ExtInstall, USB\\VID_1532&PID_0520&MI_00\n[DeviceExtensions.I.Apo]\nAddComponent = DORVETRO_APO,, Apo ; SUBSYS_1028087C\nHW = \"Install, USB\\VID_1532&PID_0520\"\n[Strings]\nMfg = \"DORVETRO Ltd.\"\nDev = \"DORVETRO Headset\"\n";
         const string RealtekInf = "[Version]\nSignature=\"$WINDOWS NT$\"\nClass=MEDIA\nClassGuid={4d36e96c-e325-11ce-bfc1-08002be10318}\nProvider=Realtek\nCatalogFile=hdxrt.cat\nDriverVer=01/01/2023,6.0.9500.1\n";
 
@@ -322,7 +322,7 @@ namespace Tests
             Utils.GetDeviceInfoByInf(@"SWD\DRIVERENUM\DORVETRO_APO");
             var output = console.ToString();
             Assert.Contains(@"Found matching Inf for SWD\DRIVERENUM\DORVETRO_APO: oem1.inf (dorvetroapo.inf)", output);
-            // INFs with the same DriverVer are listed as its children.
+            // INFs with the same DriverVer in [Version] are listed as its children.
             Assert.Contains("\tChild INF: oem2.inf (dorvetroext.inf)", output);
             Assert.Contains("\tChild INF: oem5.inf (dorvetroapo2.inf)", output);
             Assert.DoesNotContain("oem3.inf", output);

@@ -1275,9 +1275,9 @@ namespace WinUtils
 
 		private static string GetDriverVerEntry(DORVETRO.Inf.Inf inf)
 		{
-			// Section and key names are compared case-sensitively here. More than one match
-			// throws.
-			DORVETRO.Inf.Section versionSection = inf.Sections.SingleOrDefault(x => x.Name == "version");
+			// The section name is compared ignoring case, the key name case-sensitively. More
+			// than one match throws.
+			DORVETRO.Inf.Section versionSection = inf.Sections.SingleOrDefault(x => x.Name.ToLower() == "version");
 			if (versionSection == null)
 				return null;
 
