@@ -26,8 +26,8 @@ namespace Tests
         public void MetadataAppendedToAnInstallerIsExtractedAgain()
         {
             var installer = machine.File("setup.exe", new string('x', 5000));
-            EngineCore.AppendMetadataToFile(installer, "{ \"InstallerType\": \"System\" }", "DORVETROMETA");
-            Assert.Equal("{ \"InstallerType\": \"System\" }", EngineCore.ExtractMetadataFromFile(installer, "DORVETROMETA"));
+            EngineCore.AppendMetadataToFile(installer, "{ \"InstallerType\": \"System\", \"ProductName\": \"Spatial Ω\" }", "DORVETROMETA");
+            Assert.Equal("{ \"InstallerType\": \"System\", \"ProductName\": \"Spatial Ω\" }", EngineCore.ExtractMetadataFromFile(installer, "DORVETROMETA"));
             Assert.Null(EngineCore.ExtractMetadataFromFile(machine.File("plain.exe", new string('x', 5000)), "DORVETROMETA"));
         }
 

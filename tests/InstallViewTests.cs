@@ -14,6 +14,7 @@ namespace Tests
         const string Ixtelin = @"SOFTWARE\WOW6432Node\Ixtelin\";
         const string SystemBundle = "{11111111-0000-0000-0000-000000000001}", SystemMsi = "{11111111-0000-0000-0000-000000000002}";
         const string UsbBundle = "{11111111-0000-0000-0000-000000000003}", PresetsBundle = "{11111111-0000-0000-0000-000000000004}";
+        const string HtBundle = "{11111111-0000-0000-0000-000000000005}";
         // Writes its arguments, its own log and the MSI log that the engine streams, as a bundle does.
         const string BundleScript = "#!/bin/sh\necho \"$0 $*\" >> \"$STANDIN_WINDOWS/ran.txt\"\nfor log; do :; done\necho \"bundle: $1\" > \"$log\"\n"
             + "msi=\"${log%.log}_000_wixmsi.msi.dorvetro.log\"\necho 'MSI: removing files' > \"$msi\"\nsleep 1\necho 'MSI: removal complete' >> \"$msi\"\nsleep 1\nexit ${EXIT_CODE:-0}\n";
@@ -99,6 +100,8 @@ namespace Tests
             Bundle(SystemBundle, "DORVETRO Spatial Audio Installer", "4.1.2.100", "{ \"InstallerType\": \"System\", \"ProductIds\": [ \"0520\" ] }");
             MsiProduct(SystemMsi, "DORVETRO Spatial Audio", "3.0.0.5");
             Bundle(UsbBundle, "DORVETRO Spatial Audio USB 15320520", "4.0.0.1");
+            Bundle(HtBundle, "DORVETRO Spatial Headtracker Service", "4.1.0.3");
+            machine.SetValue(Uninstall + HtBundle, "InstallerData", "{ \"InstallerType\": \"Headtracker\" }"); // no InstallerMetadata
             machine.SetValue(Ixtelin + "APO0520Drv", "InstallDir", @"C:\Program Files (x86)\Ixtelin\APO0520");
             machine.SetValue(Ixtelin + "DORVETROService", "InstallDir", @"C:\Program Files (x86)\Ixtelin\Service");
             machine.File("DORVETRO/THXV2Uninstall0520APO.exe", "v2");
@@ -111,13 +114,14 @@ namespace Tests
             Data("boost_interprocess/1/dorvetro_tracker_lib_shm");
             machine.File("DORVETRO/DORVETROTrackerService/tracker.exe", "ht");
 
-            var (code, output) = Run("-System -VAD all -APPX -USB 1532-0520 -Drivers -Devices -Data -DriversVersion 4.1");
+            var (code, output) = Run("-System -VAD all -APPX -HT -USB 1532-0520 -Drivers -Devices -Data -DriversVersion 4.1");
             Assert.Equal(0, code);
             Assert.Contains("Found DORVETRO System Installers", output);
             Assert.Contains("\"BundlePath\": \"" + machine.Root + "/cache/" + SystemBundle + "/setup.exe\"", output); // from metadata
             Assert.Contains("\"UninstallArgs\": \"/uninstall " + SystemMsi + " /quiet /norestart\"", output); // by display name
             Assert.Contains("dorvetro_0520_service : Running", output);
             Assert.Contains("\"Name\": \"DORVETRO Spatial Audio USB 15320520\"", output);
+            Assert.Contains("\"Type\": \"Headtracker Installer\",\n  \"Product\": \"THXSA\",\n  \"Version\": \"4.1.0.3\"", output);
             Assert.Contains("\"Type\": \"USB V1 Legacy APO Installer\"", output);
             Assert.Contains("\"Type\": \"USB V1 Legacy SVC Installer\"", output);
             Assert.Contains("\"BundlePath\": \"DORVETRO/THXV2Uninstall0520APO.exe\"", output);
@@ -140,7 +144,7 @@ namespace Tests
         [Fact]
         public void SearchOnAnEmptyMachineFindsNothing()
         {
-            machine.SetValue(Uninstall + "Other", "Publisher", "Someone");
+            // A new machine folder, as the README makes one: env.sh gives it the Uninstall key.
             var (code, output) = Run("-System -HT -USB all -Data");
             Assert.Equal(0, code);
             Assert.Contains("No DORVETRO System Installers found", output);

@@ -273,8 +273,6 @@ namespace CalviMex
 
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'RegistryKey.GetValue(string)' is unsupported on: 'android', 'ios', 'maccatalyst', 'tvos'
                             // InstallerMetadata is preferred, with InstallerData as a fallback.
-                            // FindInstallersFromMetadata reads only InstallerMetadata, so an entry
-                            // with only InstallerData yields no item.
                             string installerMetadata = appKey.GetValue("InstallerMetadata") as string;
                             if (installerMetadata == null) installerMetadata = appKey.GetValue("InstallerData") as string;
 #pragma warning restore CA1416 // This call site is reachable on all platforms. 'RegistryKey.GetValue(string)' is unsupported on: 'android', 'ios', 'maccatalyst', 'tvos'
@@ -312,7 +310,7 @@ namespace CalviMex
             var rc = 1;
             ItemType itemType = ItemType.SystemInstaller;
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'RegistryKey.GetValue(string)' is unsupported on: 'android', 'ios', 'maccatalyst', 'tvos'
-            string installerMetadata = appKey.GetValue("InstallerMetadata") as string;
+            string installerMetadata = appKey.GetValue("InstallerMetadata") as string ?? appKey.GetValue("InstallerData") as string;
 #pragma warning restore CA1416 // This call site is reachable on all platforms. 'RegistryKey.GetValue(string)' is unsupported on: 'android', 'ios', 'maccatalyst', 'tvos'
             if (installerMetadata != null)
             {
@@ -2158,12 +2156,11 @@ ForEach-Object {{
         /// <summary>
         /// Appends a trailer of three parts: the text, its length as 8 upper-case hex digits, then
         /// the signature. For example, "hello" is followed by "00000005" and then the signature.
-        /// The length is counted in chars while the bytes are UTF-8, so the two agree only for
-        /// single-byte text.
+        /// The length is counted in UTF-8 bytes, as the text is written.
         /// </summary>
         public static void AppendMetadataToFile(string filePath, string text, string signature)
         {
-            int textLength = text.Length;
+            int textLength = Encoding.UTF8.GetByteCount(text);
             string lengthString = textLength.ToString("X8");
 
             // Convert content to bytes
