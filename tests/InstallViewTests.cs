@@ -178,7 +178,6 @@ namespace Tests
         [Fact]
         public void InstallRunsTheInstallerAndZipsItsLogs()
         {
-            machine.SetValue(Uninstall + "Other", "Publisher", "Someone");
             var installer = machine.Executable("downloads/setup.exe", BundleScript);
             var (code, _) = Run("-Install " + installer);
             Assert.Equal(0, code);
@@ -211,7 +210,6 @@ namespace Tests
         [Fact]
         public void RemoveTakesAppxPackagesAway()
         {
-            machine.SetValue(Uninstall + "Other", "Publisher", "Someone");
             var location = machine.File("WindowsApps/DORVETROLtd.Client_1.0.0.0_x64__abc/AppxManifest.xml", "<Package />");
             machine.File("appx.json", @"[ { ""Name"": ""DORVETROLtd.Client"", ""PackageFullName"": ""DORVETROLtd.Client_1.0.0.0_x64__abc"", ""PackageFamilyName"": ""DORVETROLtd.Client_abc"",
                 ""Version"": ""1.0.0.0"", ""InstallLocation"": ""WindowsApps/DORVETROLtd.Client_1.0.0.0_x64__abc"", ""SignatureKind"": 3 },
