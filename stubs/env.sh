@@ -3,7 +3,7 @@
 _stubs="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 export STANDIN_WINDOWS="${STANDIN_WINDOWS:-$PWD}"
 export MONO_REGISTRY_PATH="$STANDIN_WINDOWS/registry"
-mkdir -p "$MONO_REGISTRY_PATH/LocalMachine/software/microsoft/windows/currentversion/uninstall" # as on every Windows
+mkdir -p "$MONO_REGISTRY_PATH/LocalMachine/software/microsoft/windows/currentversion/uninstall" "$STANDIN_WINDOWS/INF" # as on every Windows
 export PATH="$_stubs/bin:$_stubs/../.tools:$PATH"
 export PSModulePath="$_stubs/powershell"
 unset _stubs

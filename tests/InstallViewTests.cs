@@ -144,12 +144,14 @@ namespace Tests
         [Fact]
         public void SearchOnAnEmptyMachineFindsNothing()
         {
-            // A new machine folder, as the README makes one: env.sh gives it the Uninstall key.
-            var (code, output) = Run("-System -HT -USB all -Data");
+            // A new machine folder, as the README makes one: env.sh gives it the Uninstall key and INF/.
+            Directory.Delete(Path.Combine(machine.Root, "INF"));
+            var (code, output) = Run("-System -HT -USB all -Drivers -Devices -Data");
             Assert.Equal(0, code);
             Assert.Contains("No DORVETRO System Installers found", output);
             Assert.Contains("No DORVETRO Headtracker Installers found", output);
             Assert.Contains("No DORVETRO USB V1 Legacy Installers found", output);
+            Assert.Contains("No DORVETRO Drivers found", output);
             Assert.Contains("No DORVETRO APO Data found", output);
         }
 

@@ -11,7 +11,7 @@ namespace CalviMex
     /// </summary>
     internal class Program
     {
-        private static int Main(string[] args)
+        private static void Main(string[] args)
         {
             EngineCore.ConsoleMode = true;
             JsonConfig.Configure();
@@ -35,7 +35,7 @@ namespace CalviMex
                 Console.WriteLine("    -DriversVersion {v}      Drivers of this version only");
                 Console.WriteLine("    -DevicesVersion {v}      Devices of this version only");
                 Console.WriteLine("    -Remove                  Remove every removable item found");
-                return 0;
+                return;
             }
 
             var logFolder = Path.GetDirectoryName(Log.LogPath);
@@ -61,12 +61,12 @@ namespace CalviMex
             {
                 var logName = Path.Combine(Directory.GetCurrentDirectory(), "Install_" + Path.GetFileNameWithoutExtension(installer));
                 exitCode = engine.ExecuteInstall(installer, zipPath, logName);
-                return engine.RebootNeeded ? 3010 : exitCode;
+                Environment.Exit(engine.RebootNeeded ? 3010 : exitCode);
             }
 
             var items = engine.Search(usb);
             if (!GetArgBool(argsList, "remove"))
-                return 0;
+                Environment.Exit(0);
 
             var rescan = false;
             foreach (var item in items.Where(x => x.AllowRemove))
@@ -104,7 +104,7 @@ namespace CalviMex
                 if (rc != 0) exitCode = rc;
             }
 
-            return engine.RebootNeeded ? 3010 : exitCode;
+            Environment.Exit(engine.RebootNeeded ? 3010 : exitCode);
         }
 
         private static string GetArgValue(List<string> argsList, string arg)
