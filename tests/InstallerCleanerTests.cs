@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 
 namespace Tests
@@ -21,7 +22,7 @@ namespace Tests
             Uninstall + A, UserData + @"Products\" + ACompressed, UserData + @"Features\" + ACompressed,
             UserData + @"Components\0123456789ABCDEF0123456789ABCDEF", Classes + @"Products\" + ACompressed,
             Classes + @"Features\" + ACompressed, Classes + @"UpgradeCodes\FEDCBA9876543210FEDCBA9876543210",
-            Classes + @"Dependencies\" + A,
+            Classes + @"Dependencies\" + A, Classes + @"Dependencies\SharedRuntime\Dependents\" + A,
         };
 
         readonly Machine machine = new Machine();
@@ -41,6 +42,9 @@ namespace Tests
             machine.SetValue(Classes + @"Features\" + ACompressed, "Main", "");
             machine.SetValue(Classes + @"UpgradeCodes\FEDCBA9876543210FEDCBA9876543210", ACompressed, "");
             machine.SetValue(Classes + @"Dependencies\" + A, "Version", "1.2.3");
+            // A provider key that A and another product depend on.
+            machine.SetValue(Classes + @"Dependencies\SharedRuntime\Dependents\" + A, "Seen", "1");
+            machine.SetValue(Classes + @"Dependencies\SharedRuntime\Dependents\" + B, "Seen", "1");
             machine.SetValue(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\OtherTool", "DisplayName", "Other Tool");
             machine.SetValue(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\OtherTool", "DisplayVersion", "2.0");
             machine.SetValue(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\OtherTool", "ProductCode", B);
@@ -102,9 +106,11 @@ namespace Tests
         [Fact]
         public void CleanBacksUpAndDeletesThenRevertRestores()
         {
+            machine.SetValue(Uninstall + A, "Paths", new[] { new XElement("string", "x"), new XElement("string", "y") }, "string-array");
             var (code, output) = Run("-ProductCode " + A);
             Assert.Equal(0, code);
             Assert.All(AKeys, k => Assert.False(machine.KeyExists(k), k));
+            Assert.True(machine.KeyExists(Classes + @"Dependencies\SharedRuntime\Dependents\" + B)); // only A's dependent entry goes
             Assert.False(Directory.Exists(packageCache));
             Assert.True(machine.KeyExists(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\OtherTool"));
             var zip = Assert.Single(Directory.GetFiles(machine.Root, "InstallerCleaner_Backup_12345678_*.zip"));
@@ -123,6 +129,7 @@ namespace Tests
             Assert.Equal("int:4096", machine.GetValue(Uninstall + A, "EstimatedSize"));
             Assert.Equal("qword:132000000000000000", machine.GetValue(Uninstall + A, "InstallTime"));
             Assert.Equal("bytearray:AQL/", machine.GetValue(Uninstall + A, "Signature"));
+            Assert.Equal("string-array:xy", machine.GetValue(Uninstall + A, "Paths"));
             Assert.Equal(@"string:C:\x.dll", machine.GetValue(UserData + @"Components\0123456789ABCDEF0123456789ABCDEF", ACompressed));
             Assert.Equal("msi", File.ReadAllText(Path.Combine(packageCache, "setup.msi")));
         }
@@ -151,6 +158,16 @@ namespace Tests
             machine.SetValue(Uninstall + "QuillonSync", "DisplayName", "Quillon Sync Agent");
             machine.SetValue(Uninstall + "QuillonSync", "ProductID", "{D0D0D0D0-1111-2222-3333-444455556666}");
             Assert.Contains("ProductCode: {D0D0D0D0-1111-2222-3333-444455556666}", Run("-Silent -Products 'Quillon*' -ShowOnly").Output);
+        }
+
+        [Fact]
+        public void SilentWithAProductCodeCleansThatProductOnly()
+        {
+            var (code, _) = Run("-Silent -ProductCode " + A);
+            Assert.Equal(0, code);
+            Assert.False(machine.KeyExists(Uninstall + A));
+            Assert.True(machine.KeyExists(UserData + @"Products\" + CCompressed));
+            Assert.True(machine.KeyExists(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\OtherTool"));
         }
 
         [Fact]

@@ -56,8 +56,9 @@ namespace Tests
         public string KeyDir(string key) => Path.Combine(Root, "registry", "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
         public bool KeyExists(string key) => Directory.Exists(KeyDir(key));
 
-        /// <summary>A value in Mono's form: type "string", "int" (DWORD), "qword", "bytearray" (base64).</summary>
-        public void SetValue(string key, string name, string value, string type = "string")
+        /// <summary>A value in Mono's form: type "string", "int" (DWORD), "qword", "bytearray" (base64),
+        /// "string-array" (string elements).</summary>
+        public void SetValue(string key, string name, object value, string type = "string")
         {
             Directory.CreateDirectory(KeyDir(key));
             var file = Path.Combine(KeyDir(key), "values.xml");

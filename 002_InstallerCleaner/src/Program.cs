@@ -66,9 +66,10 @@ namespace InstallerCleaner
             // Determine product list to operate on
             var productsToProcess = new List<ProductInfo>();
 
-            if (!silent)
+            if (!silent || !string.IsNullOrEmpty(productCode))
             {
-                // Interactive mode: if productCode not provided, allow user to choose (with optional filter)
+                // Interactive mode: if productCode not provided, allow user to choose (with optional filter);
+                // a given ProductCode is the one product to process, silent or not
                 if (string.IsNullOrEmpty(productCode))
                 {
                     // pass filter (may be null)
@@ -83,7 +84,7 @@ namespace InstallerCleaner
             }
             else
             {
-                // Silent mode: enumerate ALL installed products; ignore ProductCode and do not prompt.
+                // Silent mode without a ProductCode: enumerate ALL installed products and do not prompt.
                 // Apply filter if provided so you can show only matching items:
                 productsToProcess = ListInstalledProducts(productsArg);
 
@@ -691,11 +692,11 @@ namespace InstallerCleaner
                         }
                         else
                         {
-                            // Also check if Dependents subkey contains it
+                            // Also check if Dependents subkey contains it; only that dependent entry is ours
                             var depPath = subPath + "\\Dependents\\" + trimmed;
                             if (KeyExists(Registry.LocalMachine, depPath))
                             {
-                                results.Add(subPath);
+                                results.Add(depPath);
                             }
                         }
                     }
@@ -741,7 +742,7 @@ namespace InstallerCleaner
                                 {
                                     try
                                     {
-                                        string regText = ExportRegistryKeyToReg(path);
+                                        string regText = ExportRegistryKeyToReg(path) ?? throw new IOException("the key could not be exported");
                                         if (!string.IsNullOrEmpty(regText))
                                         {
                                             var entryName = "registry/" + MakeSafeEntryName(path) + ".reg";
@@ -757,6 +758,7 @@ namespace InstallerCleaner
                                     catch (Exception ex)
                                     {
                                         Console.WriteLine("ERROR backing up registry key: " + ex.Message);
+                                        return; // no backup, so the key stays
                                     }
                                 }
 
@@ -827,7 +829,7 @@ namespace InstallerCleaner
                 sb.AppendLine("[" + fullKeyPath + "]");
 
                 // default value if present
-                var defaultValue = rk.GetValue("", null);
+                var defaultValue = rk.GetValue("", null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 if (defaultValue != null)
                 {
                     sb.AppendLine("@=" + FormatRegValue(defaultValue, rk.GetValueKind("")));
@@ -837,7 +839,7 @@ namespace InstallerCleaner
                 foreach (var valName in rk.GetValueNames())
                 {
                     if (valName == "") continue;
-                    var val = rk.GetValue(valName);
+                    var val = rk.GetValue(valName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     var kind = rk.GetValueKind(valName);
                     sb.AppendLine($"\"{EscapeRegString(valName)}\"={FormatRegValue(val, kind)}");
                 }
@@ -865,8 +867,9 @@ namespace InstallerCleaner
             switch (kind)
             {
                 case RegistryValueKind.String:
-                case RegistryValueKind.ExpandString:
                     return "\"" + EscapeRegString(Convert.ToString(val)) + "\"";
+                case RegistryValueKind.ExpandString:
+                    return "hex(2):" + BytesToHex(Encoding.Unicode.GetBytes(Convert.ToString(val) + "\0"));
                 case RegistryValueKind.DWord:
                     return "dword:{0:x8}".Replace("{0:x8}", ((uint)Convert.ToInt32(val)).ToString("x8"));
                 case RegistryValueKind.QWord:
@@ -877,8 +880,8 @@ namespace InstallerCleaner
                     return "hex:" + BytesToHex(bytes);
                 case RegistryValueKind.MultiString:
                     var arr = (string[])val;
-                    var mulstr = string.Join("\\0", arr) + "\\0";
-                    return "\"" + EscapeRegString(mulstr) + "\"";
+                    var mulstr = string.Join("\0", arr) + "\0\0";
+                    return "hex(7):" + BytesToHex(Encoding.Unicode.GetBytes(mulstr));
                 default:
                     // fallback: try string
                     return "\"" + EscapeRegString(Convert.ToString(val)) + "\"";
@@ -924,6 +927,7 @@ namespace InstallerCleaner
                             catch (Exception ex)
                             {
                                 Console.WriteLine("ERROR backing up directory contents: " + ex.Message);
+                                return; // no full backup, so the directory stays
                             }
                         }
 
@@ -972,6 +976,7 @@ namespace InstallerCleaner
                             catch (Exception ex)
                             {
                                 Console.WriteLine("ERROR backing up file: " + ex.Message);
+                                return; // no backup, so the file stays
                             }
                         }
 

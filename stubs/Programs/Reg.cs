@@ -92,6 +92,10 @@ namespace Stubs
             }
             else if (data.StartsWith("dword:"))
                 key.SetValue(name, unchecked((int)uint.Parse(data.Substring(6), NumberStyles.HexNumber)), RegistryValueKind.DWord);
+            else if (data.StartsWith("hex(7):"))
+                key.SetValue(name, Encoding.Unicode.GetString(ParseHex(data.Substring(7))).TrimEnd('\0').Split('\0'), RegistryValueKind.MultiString);
+            else if (data.StartsWith("hex(2):"))
+                key.SetValue(name, Encoding.Unicode.GetString(ParseHex(data.Substring(7))).TrimEnd('\0'), RegistryValueKind.ExpandString);
             else if (data.StartsWith("hex(b):"))
                 key.SetValue(name, BitConverter.ToInt64(ParseHex(data.Substring(7)), 0), RegistryValueKind.QWord);
             else if (data.StartsWith("hex:"))
