@@ -49,6 +49,14 @@ namespace Tests
         {
             var text = JsonConfig.ConvertJsonToPlainText("{ \"ProductIds\": [ \"0520\" ], \"Devices\": [ \"a\", \"b\" ], \"Empty\": [], \"JobNumberAPO\": \"100\", \"Missing\": null }");
             Assert.Equal("ProductId :    0520\nDevices :      [ a, b ]\nJobNumberAPO : 100", text.Replace("\r\n", "\n"));
+            // The plain splitter keeps an array's commas inside its value.
+            Assert.Equal("Ids :  [ 0520, 0527 ]\nName : x", JsonConfig.ConvertJsonToPlainTextX("{ \"Ids\": [ \"0520\", \"0527\" ], \"Name\": \"x\" }").Replace("\r\n", "\n"));
+        }
+
+        [Fact]
+        public void ExecuteProcessWithoutWaitingReturnsWhileTheChildRuns()
+        {
+            Assert.Equal(0, CalviMex.Utils.ExecuteProcess("sleep", "2", machine.Root, waitForExit: false));
         }
 
         [Fact]

@@ -127,7 +127,7 @@ namespace Tests
             Assert.Contains("\"BundlePath\": \"DORVETRO/THXV2Uninstall0520APO.exe\"", output);
             Assert.Contains("\"Name\": \"DORVETRO Spatial Audio Sophie\"", output);
             Assert.Contains("\"PackageFullName\": \"DORVETROLtd.DORVETROSpatialAudioControl_1.4.3.0_x64__t3v2qs0ftamzj\"", output);
-            // The Sophie driver's version 4.10.42.816 is what the edition map gives for 4.1.
+            // The Sophie driver's own version 4.10.42.816 holds 4.1.
             Assert.Contains("Found DORVETRO Drivers", output);
             Assert.Contains("\"Name\": \"dorvetroapo.inf\"", output);
             Assert.Contains("\"Name\": \"RZSurround.inf\"", output);
@@ -187,6 +187,14 @@ namespace Tests
             Assert.Contains("MSI: removal complete", Log);
             using (var zip = ZipFile.OpenRead(zipPath))
                 Assert.Equal(new[] { "Install_setup.log", "Install_setup_000_wixmsi.msi.dorvetro.log" }, zip.Entries.Select(e => e.Name).OrderBy(n => n));
+
+            // A log name without a folder is in the working directory.
+            CalviMex.EngineCore.ConsoleMode = true;
+            var engine = new CalviMex.EngineCore(false, false, false, false, null, false, false, false);
+            var plainZip = Path.Combine(machine.Root, "plain.zip");
+            Assert.Equal(0, engine.ExecuteInstall(installer, plainZip, "Install_plain"));
+            using (var zip = ZipFile.OpenRead(plainZip))
+                Assert.Contains(zip.Entries, e => e.Name == "Install_plain.log");
         }
 
         // V4
@@ -304,11 +312,16 @@ namespace Tests
         public void DeviceVersionFilterAndTheSophieEditionMap()
         {
             Drivers();
+            // A device whose INF is not in INF/ has no driver version, and is left out by the filter.
+            machine.File("devices.json", Devices.TrimEnd().TrimEnd(']') + @",
+  { ""InstanceId"": ""USB\\VID_0D8C&PID_0013\\4"", ""FriendlyName"": ""Vendor USB Audio"", ""Manufacturer"": ""(Generic USB Audio)"", ""Class"": ""MEDIA"", ""Present"": true,
+    ""HardwareIds"": [ ""USB\\VID_0D8C&PID_0013"" ], ""DriverInfPath"": ""oem8.inf"" } ]");
             var output = Run("-Devices -DevicesVersion 4.1.2").Output;
             Assert.Contains("\"Name\": \"DORVETRO APO\"", output);
             Assert.DoesNotContain("Ixtelin Surround", output);
-            // With the Sophie VAD searched, its device is matched through the edition's driver version.
-            output = Run("-VAD sophie -Devices -DevicesVersion 1.6").Output;
+            Assert.DoesNotContain("Vendor USB Audio", output);
+            // With the Sophie VAD searched, the edition's version maps to its device's driver version.
+            output = Run("-VAD sophie -Devices -DevicesVersion 1.6.8.42").Output;
             Assert.Contains("\"Name\": \"Ixtelin Surround\"", output);
             Assert.Contains("\"Version\": \"1.6.8.42\"", output);
             Assert.DoesNotContain("\"Name\": \"DORVETRO APO\"", output);

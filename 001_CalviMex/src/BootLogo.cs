@@ -60,8 +60,8 @@ namespace CalviMex
             OutputData = $"ExecuteProcess exePath:{exePath} exeArgs:{exeArgs} workingDir:{workingDir}\n";
             ErrorData = null;
 
-            // When no handler is passed, stdout lines are appended to OutputData without
-            // separators, and each stderr line replaces ErrorData, so only the last one is kept.
+            // When no handler is passed, stdout lines are appended to OutputData and stderr lines
+            // to ErrorData, one line each.
             if (outputDataFunction == null) outputDataFunction = OutputDataReceived;
             if (errorDataFunction == null) errorDataFunction = ErrorDataReceived;
 
@@ -82,10 +82,10 @@ namespace CalviMex
                 // one pipe cannot block while the other is being read.
                 proc.BeginOutputReadLine();
                 proc.BeginErrorReadLine();
-                // With waitForExit false, ExitCode is read while the process may still be running, which
-                // makes the Process property throw InvalidOperationException.
+                // With waitForExit false, the process may still be running and has no exit code
+                // yet, so 0 is returned once it has started.
                 if (waitForExit) proc.WaitForExit();
-                return proc.ExitCode;
+                return waitForExit ? proc.ExitCode : 0;
             }
         }
 
@@ -94,13 +94,13 @@ namespace CalviMex
         public static void OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
             if (e.Data != null)
-                OutputData += e.Data;
+                OutputData += e.Data + "\n";
         }
 
         public static void ErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
             if (e.Data != null)
-                ErrorData = e.Data ?? "";
+                ErrorData += e.Data + "\n";
         }
 
         public static void CompressArchive(string sourceFilePath, string zipPath)
@@ -439,11 +439,8 @@ namespace CalviMex
         {
             // 1) Remove the braces, quotes, extra colons, etc.
             string intext = jsonText.Replace("{", "").Replace("}", "").Replace("\"", "").Replace(":\t", ": ");
-            // 2) Split on commas
-            string[] pairs = intext.Split(
-                new[] { ',' },
-                StringSplitOptions.RemoveEmptyEntries
-            );
+            // 2) Split on the commas that start a new "key:" pair, so commas inside a value stay
+            string[] pairs = System.Text.RegularExpressions.Regex.Split(intext, ",(?=[^,]*:)").Where(pair => pair.Length > 0).ToArray();
 
             // 3) Find the longest key (trimmed) so we know how wide to pad
             int maxKeyLength = pairs
@@ -492,10 +489,9 @@ namespace CalviMex
                     // if only one element, print it directly
                     if (arr.Count == 1)
                     {
-                        // A single-element array is printed under its key with trailing 's'
-                        // characters removed, e.g. "Ports" becomes "Port"; TrimEnd removes every
-                        // trailing s, so "Address" becomes "Addre".
-                        key = key.TrimEnd('s');
+                        // A single-element array is printed under its key with one trailing 's'
+                        // removed, e.g. "Ports" becomes "Port".
+                        if (key.EndsWith("s")) key = key.Substring(0, key.Length - 1);
                         val = arr[0].ToString();
                     }
                     else

@@ -260,7 +260,7 @@ namespace CalviMex
                     foreach (string subKeyName in uk.GetSubKeyNames())
                     {
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'RegistryKey.OpenSubKey(string, bool)' is unsupported on: 'android', 'ios', 'maccatalyst', 'tvos'
-                        RegistryKey appKey = uk.OpenSubKey(subKeyName, true);
+                        using RegistryKey appKey = uk.OpenSubKey(subKeyName, true);
 #pragma warning restore CA1416 // This call site is reachable on all platforms. 'RegistryKey.OpenSubKey(string, bool)' is unsupported on: 'android', 'ios', 'maccatalyst', 'tvos'
                         if (appKey != null)
                         {
@@ -524,7 +524,7 @@ namespace CalviMex
 #pragma warning restore CA1416 // This call site is reachable on all platforms. 'RegistryKey.GetValue(string)' is unsupported on: 'android', 'ios', 'maccatalyst', 'tvos'
                                 // The MSI is expected under the entry's InstallSource with the
                                 // fixed name wixmsi.msi.
-                                msiPath = Path.Combine(msiPath, "wixmsi.msi");
+                                if (msiPath != null) msiPath = Path.Combine(msiPath, "wixmsi.msi");
                             }
                         }
                     }
@@ -1261,15 +1261,18 @@ namespace CalviMex
             ExitCode = Utils.ExecuteProcess(installerExe, args, Directory.GetCurrentDirectory(), null, null, waitForExit: true);
             // The reader is closed and the watched name cleared after exit, so a later install
             // opens a fresh reader on its own log file.
-            logFileReader?.Close();
-            logFileReader?.Dispose();
-            logFileReader = null;
-            installerLogWatcherFileName = null;
+            lock (installerLogFileWatcher)
+            {
+                logFileReader?.Close();
+                logFileReader?.Dispose();
+                logFileReader = null;
+                installerLogWatcherFileName = null;
+            }
 
             if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), logName + ".log")))
             {
-                var logFiles = Directory.GetFiles(Path.GetDirectoryName(logName), Path.GetFileName(logName) + "*.log").ToList();
-                logFiles.AddRange(Directory.GetFiles(Path.GetDirectoryName(logName), Path.GetFileName(logName) + "*.html").ToList());
+                var logFiles = Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(logName)), Path.GetFileName(logName) + "*.log").ToList();
+                logFiles.AddRange(Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(logName)), Path.GetFileName(logName) + "*.html").ToList());
                 foreach (string logFile in logFiles)
                 {
                     Utils.CompressArchive(logFile, zipPath);
@@ -1300,10 +1303,13 @@ namespace CalviMex
 
                 installerLogWatcherFileName = msiInstallerLogFile;
                 ExitCode = Utils.ExecuteProcess(bundlePath, uninstallArgs, Directory.GetCurrentDirectory(), null, null, waitForExit: true);
-                logFileReader?.Close();
-                logFileReader?.Dispose();
-                logFileReader = null;
-                installerLogWatcherFileName = null;
+                lock (installerLogFileWatcher)
+                {
+                    logFileReader?.Close();
+                    logFileReader?.Dispose();
+                    logFileReader = null;
+                    installerLogWatcherFileName = null;
+                }
 
                 if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), logName + ".log")))
                 {
@@ -1336,18 +1342,22 @@ namespace CalviMex
         {
             try
             {
-                if (installerLogWatcherFileName != null && installerLogWatcherFileName == e.FullPath)
+                // The lock keeps the reader from being used or reopened while an install closes it.
+                lock (installerLogFileWatcher)
                 {
-                    // The reader stays open across events, so each event continues from where the
-                    // last one stopped. ReadWrite sharing is needed because the installer is still
-                    // writing the file. This handler runs on a watcher thread, not the caller's.
-                    if (logFileReader == null && File.Exists(e.FullPath)) logFileReader = new StreamReader(new FileStream(e.FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); // Open the file with shared access.
-                    if (logFileReader != null)
+                    if (installerLogWatcherFileName != null && installerLogWatcherFileName == e.FullPath)
                     {
-                        string line;
-                        while ((line = logFileReader.ReadLine()) != null)
+                        // The reader stays open across events, so each event continues from where the
+                        // last one stopped. ReadWrite sharing is needed because the installer is still
+                        // writing the file. This handler runs on a watcher thread, not the caller's.
+                        if (logFileReader == null && File.Exists(e.FullPath)) logFileReader = new StreamReader(new FileStream(e.FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); // Open the file with shared access.
+                        if (logFileReader != null)
                         {
-                            Log.Write(line, EventLogEntryType.Information);
+                            string line;
+                            while ((line = logFileReader.ReadLine()) != null)
+                            {
+                                Log.Write(line, EventLogEntryType.Information);
+                            }
                         }
                     }
                 }
@@ -1391,7 +1401,7 @@ namespace CalviMex
                 system = "1.6.8.42";
                 if (!string.IsNullOrEmpty(version))
                 {
-                    if (sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
+                    if (sophieVersionMap.ContainsKey(version)) version = sophieVersionMap[version];
                 }
             }
             else if (catelogName == "RZTHXSpatial.cat")
@@ -1399,7 +1409,7 @@ namespace CalviMex
                 system = "1.2.25.26";
                 if (!string.IsNullOrEmpty(version))
                 {
-                    if (sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
+                    if (sophieVersionMap.ContainsKey(version)) version = sophieVersionMap[version];
                 }
             }
             if (infInfoList.Count > 0)
@@ -1438,8 +1448,8 @@ namespace CalviMex
                     var driverVerFound = false;
                     foreach (var line in trimmedLines)
                     {
-                        // Catalog and version lines are read only after a provider line has
-                        // matched. An inf is kept only when all three were found.
+                        // Catalog and version lines are read before or after the provider line. An
+                        // inf is kept only when all three were found.
                         if (line.StartsWith("Provider", StringComparison.OrdinalIgnoreCase))
                         {
                             if (line.Contains("%"))
@@ -1461,7 +1471,7 @@ namespace CalviMex
                                 infInfo.Provider = line.Split('=')[1].Replace("  ", " ").Replace("\"", "").Trim(); ;
                             }
                         }
-                        if (providerFound && line.StartsWith("CatalogFile", StringComparison.OrdinalIgnoreCase))
+                        if (line.StartsWith("CatalogFile", StringComparison.OrdinalIgnoreCase))
                         {
                             categlogFileFound = true;
                             infInfo.CateglogFile = line.Split('=')[1].Replace("  ", " ").Trim(); ;
@@ -1469,7 +1479,7 @@ namespace CalviMex
                             // "foo .cat" gives "foo.inf".
                             infInfo.OriginalInf = infInfo.CateglogFile.Replace(" ", "").Replace(".cat", ".inf").Trim();
                         }
-                        if (providerFound && line.StartsWith("DriverVer", StringComparison.OrdinalIgnoreCase))
+                        if (line.StartsWith("DriverVer", StringComparison.OrdinalIgnoreCase))
                         {
                             driverVerFound = true;
                             infInfo.DriverVerFull = line.Replace("  ", " ");
@@ -1480,7 +1490,7 @@ namespace CalviMex
                                 if (verParts.Length == 2)
                                 {
                                     var culture = new System.Globalization.CultureInfo("en-US");
-                                    infInfo.DriverDate = (DateTime.TryParse(verParts[0], culture, DateTimeStyles.None, out DateTime dateTimeResult) ? dateTimeResult.ToUniversalTime().Date : (DateTime?)null).Value;
+                                    infInfo.DriverDate = DateTime.TryParse(verParts[0], culture, DateTimeStyles.None, out DateTime dateTimeResult) ? dateTimeResult.ToUniversalTime().Date : default(DateTime);
                                     infInfo.DriverVer = verParts[1].Trim();
                                 }
                             }
@@ -1541,7 +1551,7 @@ namespace CalviMex
                         system = "1.6.8.42";
                         if (!string.IsNullOrEmpty(version))
                         {
-                            if (sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
+                            if (sophieVersionMap.ContainsKey(version)) version = sophieVersionMap[version];
                         }
                     }
                     else if ((device.OriginalInf != null && device.OriginalInf.Contains("RZTHXSpatial.inf")))
@@ -1549,11 +1559,11 @@ namespace CalviMex
                         system = "1.2.25.26";
                         if (!string.IsNullOrEmpty(version))
                         {
-                            if (sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
+                            if (sophieVersionMap.ContainsKey(version)) version = sophieVersionMap[version];
                         }
                     }
                 }
-                if (!string.IsNullOrEmpty(version) && !device.DriverVersion.Contains(version)) continue;
+                if (!string.IsNullOrEmpty(version) && !(device.DriverVersion ?? "").Contains(version)) continue;
                 string details = null;
                 // A default driver date means no inf match was found, so the date line is left
                 // out.
@@ -2141,11 +2151,11 @@ ForEach-Object {{
             using (Process process = new Process { StartInfo = processStartInfo })
             {
                 process.Start();
-                // Standard output is read to the end before standard error. A script that writes a
-                // lot of error text can therefore fill the error pipe and stall until output
-                // closes.
+                // Standard error is read on its own task while standard output is read, so a script
+                // that writes a lot of error text cannot fill the error pipe and stall.
+                var errorsTask = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string errors = process.StandardError.ReadToEnd();
+                string errors = errorsTask.Result;
                 process.WaitForExit();
                 exitCode = process.ExitCode;
                 if (!string.IsNullOrEmpty(errors)) Log.Write($"Error: {errors}", EventLogEntryType.Error);
