@@ -237,6 +237,14 @@ namespace Tests
             Assert.Equal("dorvetroapo.inf", result.SafeToRemove.Drivers["oem1.inf"]);
             Assert.Empty(result.UnsafeToRemove);
 
+            // Two DORVETRO children on one driver package.
+            machine.File("devices.json", machine.Read("devices.json").TrimEnd().TrimEnd(']') + @",
+  { ""InstanceId"": ""SWD\\DRIVERENUM\\DORVETRO_APO&3"", ""FriendlyName"": ""DORVETRO APO"", ""Class"": ""SoftwareComponent"", ""Present"": true,
+    ""HardwareIds"": [ ""SWD\\DRIVERENUM\\DORVETRO_APO"" ], ""Parent"": ""USB\\VID_1532&PID_0520&MI_00\\7&1"", ""DriverInfPath"": ""oem1.inf"", ""DriverProvider"": ""DORVETRO Ltd."" } ]");
+            result = Utils.SafeUninstall(Headset);
+            Assert.Equal("dorvetroapo.inf", result.SafeToRemove.Drivers["oem1.inf"]);
+            Assert.Contains(@"SWD\DRIVERENUM\DORVETRO_APO&3", result.SafeToRemove.Devices);
+
             Assert.Null(Utils.SafeUninstall(@"USB\MISSING\1"));
             Assert.Null(Utils.SafeUninstall(Realtek));
             Assert.Contains($"-test: The device with instance ID {Realtek} does not have any DORVETRO children.", log);
@@ -348,6 +356,11 @@ namespace Tests
             Assert.True(support.Found);
             Assert.Equal("XPS", support.Name);
             Assert.False(Utils.GetTHXAPOSupport(Path.Combine(machine.Root, "INF", "oem1.inf")).Found);
+            // A system device whose id has no SUBSYS_ part has no SSID.
+            machine.File("devices.json", Devices.Replace("&SUBSYS_1028087C", ""));
+            support = Utils.GetTHXAPOSupport(Path.Combine(machine.Root, "INF", "oem2.inf"));
+            Assert.Null(support.SSID);
+            Assert.False(support.Found);
         }
 
         [Fact]
@@ -404,7 +417,7 @@ namespace Tests
             Assert.Equal("087C", chid.SystemSKU);
 
             Assert.False(Utils.IsWindowsInTestMode());
-            using (var key = machine.Key(@"SYSTEM\CurrentControlSet\Control\CI\Policy")) key.SetValue("BuildLabEx", "22621.1.TEST.230101");
+            using (var key = machine.Key(@"SYSTEM\CurrentControlSet\Control")) key.SetValue("SystemStartOptions", " NOEXECUTE=OPTIN  TESTSIGNING");
             Assert.True(Utils.IsWindowsInTestMode());
         }
 
@@ -461,11 +474,13 @@ namespace Tests
             Utils.AppxInstallDORVETRO(dir, includeUWPShortcut: false);
             Assert.Contains("-test: Dependancy Microsoft.VCLibs.x64.14.00 NOT Found", log);
             Assert.Contains("-test: Package added successfully!", log);
+            Assert.Contains("-test: Package provisioned for all users successfully!", log);
             Assert.Contains(log, l => l.StartsWith("-test: Error adding license:"));
             var packages = Utils.GetAppxPackage();
             Assert.Equal(5, packages.Count);
             var app = packages.Single(p => p.Id.Name == "DORVETROLtd.DORVETROSpatialAudioControl");
             Assert.True(app.IsBundle);
+            Assert.True(Utils.AppxPackageExists("DORVETROLtd.DORVETROSpatialAudioControl", bundleType: true));
             Assert.Matches("_1.4.3.0_neutral_~_[0-9a-z]{13}$", app.Id.FullName);
             Assert.True(Assert.Single(packages, p => p.Id.Name == "Microsoft.VCLibs.140.00").IsFramework);
 
@@ -483,6 +498,7 @@ namespace Tests
             Certificates.Root(machine.Root, "other");
             Certificates.Leaf(machine.Root, "vendor", "DORVETRO Ltd.", "root");
             Certificates.Leaf(machine.Root, "stranger", "DORVETRO Ltd.", "other");
+            Certificates.Leaf(machine.Root, "lookalike", "DORVETRO Ltd. Tools Reseller", "root");
             File.Copy(Path.Combine(machine.Root, "root.pem"), Path.Combine(machine.Root, "roots.pem"));
             Directory.CreateDirectory(Path.Combine(machine.Root, "signed"));
             var unsigned = Path.Combine(Machine.BinDir, "InstallerCleaner.exe");
@@ -490,9 +506,11 @@ namespace Tests
             var bad = Path.Combine(machine.Root, "bad.exe");
             Certificates.SignFile(machine.Root, "vendor", unsigned, good);
             Certificates.SignFile(machine.Root, "stranger", unsigned, bad);
+            Certificates.SignFile(machine.Root, "lookalike", unsigned, Path.Combine(machine.Root, "lookalike.exe"));
 
             Assert.Equal(Utils.SignCheckEnum.SignatureValid, Utils.SignCheck(good));
             Assert.Equal(Utils.SignCheckEnum.SignatureInvalid, Utils.SignCheck(bad));
+            Assert.Equal(Utils.SignCheckEnum.SignatureInvalid, Utils.SignCheck(Path.Combine(machine.Root, "lookalike.exe"))); // another publisher's name
             Assert.Equal(Utils.SignCheckEnum.SignatureInvalid, Utils.SignCheck(unsigned));
             Assert.Equal(Utils.SignCheckEnum.FileNotFound, Utils.SignCheck(Path.Combine(machine.Root, "missing.exe")));
             Assert.Equal("CN=DORVETRO Ltd.", Utils.GetCertificateFromExecutable(good).Subject);

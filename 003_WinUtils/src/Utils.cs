@@ -750,9 +750,10 @@ namespace WinUtils
 				using (Process process = new Process { StartInfo = _psi })
 				{
 					process.Start();
-					// Read the output
+					// Read the output, and the errors alongside it so neither pipe can fill and stall
+					var errorTask = process.StandardError.ReadToEndAsync();
 					output = process.StandardOutput.ReadToEnd();
-					string error = process.StandardError.ReadToEnd();
+					string error = errorTask.Result;
 					process.WaitForExit();
 
 					if (!string.IsNullOrEmpty(error))
@@ -922,8 +923,7 @@ namespace WinUtils
 							}
 						}
 
-						/// if we aren't going to check this inf then don't bother checking further
-						if (validProvider)
+						/// CatalogFile and DriverVer may come before or after the provider line
 						{
 							/// Check catalogFile to compare with original name
 							if (line.StartsWith("CatalogFile", StringComparison.OrdinalIgnoreCase))
@@ -1056,10 +1056,9 @@ namespace WinUtils
 					if (publishedName is not null)
 					{
 						publishedName = Path.GetFileName(publishedName);
-						// safeInfs is keyed by the published INF. Dictionary.Add throws when two
-						// nodes share the same published INF, e.g. two children on one driver
-						// package.
-						safeInfs.Add(deviceToRemove.DriverInfPath, publishedName);
+						// safeInfs is keyed by the published INF, which two nodes can share, e.g. two
+						// children on one driver package.
+						safeInfs[deviceToRemove.DriverInfPath] = publishedName;
 					}
 				}
 
@@ -1095,9 +1094,8 @@ namespace WinUtils
 					/// nonDorvetroChildren > 0, we have child devices that share the device's hardwareId and have to stay
 					if (nonDorvetroChildren.Count > 0)
 					{
-						// Keyed by published INF, so a second child with the same INF that is also
-						// shared makes Add throw.
-						unsafeToRemove.Add(child.DriverInfPath, nonDorvetroChildren);
+						// Keyed by published INF, which a second shared child can have too.
+						unsafeToRemove[child.DriverInfPath] = nonDorvetroChildren;
 					}
 					/// nontDorvetroChildren == 0, not dependancy found, we can safely remove the device
 					else
@@ -1106,7 +1104,7 @@ namespace WinUtils
 						if (publishedName is not null)
 						{
 							publishedName = Path.GetFileName(publishedName);
-							safeInfs.Add(child.DriverInfPath, publishedName);
+							safeInfs[child.DriverInfPath] = publishedName;
 						}
 					}
 
@@ -1123,7 +1121,7 @@ namespace WinUtils
 
 					// Extension INFs are always listed as safe, with no check against the devices
 					// that stay.
-					safeInfs.Add(extensionInf.InfPath, extensionInf.OriginalName);
+					safeInfs[extensionInf.InfPath] = extensionInf.OriginalName;
 				}
 
 				var safeResults = new SafeUninstallJson
@@ -1547,13 +1545,13 @@ namespace WinUtils
 		}
 
 		/// <summary>
-		/// List present media devices whose device id starts with prefix,
+		/// List present devices of pnpClass (Media by default) whose device id starts with prefix,
 		/// with the hardware id cut after the SUBSYS_ part
 		/// </summary>
 		public static List<HWIDInfo> GetHWIDFromWMI(string pnpClass = "Media", string prefix = "HDAUDIO")
 		{
 			logWrite("GetHWIDFromWMI: Querying Win32_PnPEntity for PnpClass='" + pnpClass + "'");
-			string query = "SELECT * FROM Win32_PnPEntity WHERE PnpClass = 'Media'";
+			string query = $"SELECT * FROM Win32_PnPEntity WHERE PnpClass = '{pnpClass}'";
 			List<HWIDInfo> hwids = new List<HWIDInfo>();
 
 			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
@@ -1793,8 +1791,8 @@ namespace WinUtils
 
 			if (hwid is not null)
 			{
-				// Only the first system audio device is checked. GetSSID expects a SUBSYS_ part in
-				// its hardware ID.
+				// Only the first system audio device is checked. A hardware ID without a SUBSYS_
+				// part has no SSID, and is not found.
 				var parts = GetSSID(hwid?.HardwareId);
 
 				support = new THXAPOSupportInfo
@@ -1807,7 +1805,7 @@ namespace WinUtils
 				string infText = File.ReadAllText(DORVETROExtInfPath);
 				// Plain substring test of the SSID against the whole INF text, case-sensitive and
 				// with no parsing of the INF.
-				support.Found = infText.Contains(support.SSID);
+				support.Found = support.SSID is not null && infText.Contains(support.SSID);
 
 				// Open the "SystemFamily" key
 				RegistryKey systemFamilyKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\HardwareConfig\Current", false);
@@ -2440,7 +2438,7 @@ namespace WinUtils
 			// Equivalent of Get-AppxPackage -Name 'DORVETROLtd.DORVETROSpatialAudioControl'
 			var pm = new PackageManager();
 			if ((name is not null) && (packageTypes != PackageTypes.None))
-				packages = pm.FindPackagesWithPackageTypes(name, packageTypes).ToList();
+				packages = pm.FindPackagesWithPackageTypes(packageTypes).Where(x => x.Id.Name == name).ToList();
 			else if (name is not null)
 				packages = pm.FindPackages().Where(x => x.Id.Name == name).ToList();
 			else
@@ -2584,9 +2582,8 @@ namespace WinUtils
 				{
 					logWrite($"ProvisionPackageForAllUsersAsync called with '{packageFamilyName}'", EventLogEntryType.Information);
 					var provisionOperation = packageManager.ProvisionPackageForAllUsersAsync(packageFamilyName);
-					// GetResults is called without waiting for the operation, so it can throw
-					// while the operation is still running; the catch below logs that case.
-					var provisionResult = provisionOperation.GetResults();
+					// The result is read once the operation has completed.
+					var provisionResult = AwaitDeploymentOperation(provisionOperation).GetAwaiter().GetResult();
 					if (!string.IsNullOrEmpty(provisionResult.ErrorText))
 					{
 						logWrite($"Provision ErrorText: {provisionResult.ErrorText}", EventLogEntryType.Error);
@@ -2780,9 +2777,8 @@ namespace WinUtils
 			IEnumerable<Uri> dependencyPackagePathUris = dependencyPackagePath.Select(url => new Uri(Path.GetFullPath(url)));
 
 			var packageManager = new PackageManager();
-			// GetResults is called right after AddPackageAsync, without waiting for the operation
-			// to finish.
-			var result = packageManager.AddPackageAsync(packageUri, dependencyPackagePathUris, DeploymentOptions.None).GetResults();
+			// The result is read once the deployment has completed.
+			var result = AwaitDeploymentOperation(packageManager.AddPackageAsync(packageUri, dependencyPackagePathUris, DeploymentOptions.None)).GetAwaiter().GetResult();
 
 			// Check result
 			if (!string.IsNullOrEmpty(result.ErrorText))
@@ -2796,10 +2792,17 @@ namespace WinUtils
 				// Optionally provision for all users
 				try
 				{
-					// Provisioning is passed the package file URI, not a family name as in
-					// AddAppxPackage.
-					packageManager.ProvisionPackageForAllUsersAsync(packageUri.ToString()).GetResults();
-					logWrite("Package provisioned for all users successfully!");
+					// Provisioning takes the family name of the package just added, found by the
+					// Identity name in the package's manifest.
+					string identityName;
+					using (var zip = ZipFile.OpenRead(packagePath))
+					using (var stream = (zip.GetEntry("AppxMetadata/AppxBundleManifest.xml") ?? zip.GetEntry("AppxManifest.xml")).Open())
+						identityName = (string)System.Xml.Linq.XDocument.Load(stream).Descendants().First(e => e.Name.LocalName == "Identity").Attribute("Name");
+					var provisionResult = AwaitDeploymentOperation(packageManager.ProvisionPackageForAllUsersAsync(GetAppxPackage(identityName).First().Id.FamilyName)).GetAwaiter().GetResult();
+					if (!string.IsNullOrEmpty(provisionResult.ErrorText))
+						logWrite("Error provisioning package for all users: " + provisionResult.ErrorText);
+					else
+						logWrite("Package provisioned for all users successfully!");
 				}
 				catch (Exception ex)
 				{
@@ -2815,7 +2818,7 @@ namespace WinUtils
 
 				var pm = new PackageManager();
 				// The license file is passed to AddPackageAsync as if it were a package.
-				var res = pm.AddPackageAsync(licenseUri, null, DeploymentOptions.None).GetResults();
+				var res = AwaitDeploymentOperation(pm.AddPackageAsync(licenseUri, null, DeploymentOptions.None)).GetAwaiter().GetResult();
 
 				// Check result
 				if (!string.IsNullOrEmpty(res.ErrorText))
@@ -3172,11 +3175,12 @@ namespace WinUtils
 		{
 			try
 			{
-				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\CI\Policy"))
+				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control"))
 				{
 					if (key != null)
 					{
-						var buildKeyValue = key.GetValue("BuildLabEx");
+						// The boot options hold TESTSIGNING when test signing is on.
+						var buildKeyValue = key.GetValue("SystemStartOptions");
 						if (buildKeyValue != null)
 						{
 							if (buildKeyValue.ToString().Contains("TEST"))
@@ -3197,7 +3201,7 @@ namespace WinUtils
 		public static string GetSSID(string hardwareId)
 		{
 			string SSID = null;
-			if (hardwareId is not null)
+			if (hardwareId is not null && hardwareId.ToUpper().Contains("SUBSYS_"))
 				SSID = hardwareId.Substring(hardwareId.ToUpper().IndexOf("SUBSYS_") + 7, 8);
 
 			return SSID;
@@ -3326,10 +3330,10 @@ namespace WinUtils
 
 				X509Certificate2 cert = GetCertificateFromExecutable(filePath);
 				// Requires both a readable certificate and a Valid status from PowerShell. The
-				// name check below is a substring test on the subject.
+				// subject's common name must be one of the trusted publishers' names, whole.
 				if (cert is not null && authenticodeSignatureValid(filePath))
 				{
-					if ((cert.Subject.Contains("CN=DORVETRO") || cert.Subject.Contains("CN=Ixtelin")) || (cert.Subject.Contains("CN=Microsoft")))
+					if (new[] { "DORVETRO Ltd.", "Ixtelin Inc.", "Microsoft Corporation", "Microsoft Windows", "Microsoft Windows Hardware Compatibility Publisher" }.Contains(cert.GetNameInfo(X509NameType.SimpleName, false)))
 					{
 						Console.WriteLine("Signature is valid and from a trusted source.");
 						return SignCheckEnum.SignatureValid;

@@ -128,9 +128,8 @@ namespace Windows.Management.Deployment
 
         public IEnumerable<Package> FindPackages() => StandIn.Read<Record>("appx.json").Select(ToPackage).ToList();
 
-        public IEnumerable<Package> FindPackagesWithPackageTypes(string packageFamilyName, PackageTypes packageTypes) =>
+        public IEnumerable<Package> FindPackagesWithPackageTypes(PackageTypes packageTypes) =>
             StandIn.Read<Record>("appx.json")
-                .Where(r => r.PackageFamilyName.Equals(packageFamilyName, StringComparison.OrdinalIgnoreCase))
                 .Where(r => (packageTypes.HasFlag(PackageTypes.Bundle) && r.IsBundle) || (packageTypes.HasFlag(PackageTypes.Framework) && r.IsFramework)
                     || (packageTypes.HasFlag(PackageTypes.Main) && !r.IsBundle && !r.IsFramework))
                 .Select(ToPackage).ToList();
