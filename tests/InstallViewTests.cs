@@ -320,8 +320,8 @@ namespace Tests
             Assert.Contains("\"Name\": \"DORVETRO APO\"", output);
             Assert.DoesNotContain("Ixtelin Surround", output);
             Assert.DoesNotContain("Vendor USB Audio", output);
-            // With the Sophie VAD searched, the edition's version maps to its device's driver version.
-            output = Run("-VAD sophie -Devices -DevicesVersion 1.6.8.42").Output;
+            // With the Sophie VAD searched, its device is matched through the edition's driver version.
+            output = Run("-VAD sophie -Devices -DevicesVersion 1.6").Output;
             Assert.Contains("\"Name\": \"Ixtelin Surround\"", output);
             Assert.Contains("\"Version\": \"1.6.8.42\"", output);
             Assert.DoesNotContain("\"Name\": \"DORVETRO APO\"", output);

@@ -1401,7 +1401,7 @@ namespace CalviMex
                 system = "1.6.8.42";
                 if (!string.IsNullOrEmpty(version))
                 {
-                    if (sophieVersionMap.ContainsKey(version)) version = sophieVersionMap[version];
+                    if (system.Contains(version) && sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
                 }
             }
             else if (catelogName == "RZTHXSpatial.cat")
@@ -1409,7 +1409,7 @@ namespace CalviMex
                 system = "1.2.25.26";
                 if (!string.IsNullOrEmpty(version))
                 {
-                    if (sophieVersionMap.ContainsKey(version)) version = sophieVersionMap[version];
+                    if (system.Contains(version) && sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
                 }
             }
             if (infInfoList.Count > 0)
@@ -1551,7 +1551,7 @@ namespace CalviMex
                         system = "1.6.8.42";
                         if (!string.IsNullOrEmpty(version))
                         {
-                            if (sophieVersionMap.ContainsKey(version)) version = sophieVersionMap[version];
+                            if (system.Contains(version) && sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
                         }
                     }
                     else if ((device.OriginalInf != null && device.OriginalInf.Contains("RZTHXSpatial.inf")))
@@ -1559,7 +1559,7 @@ namespace CalviMex
                         system = "1.2.25.26";
                         if (!string.IsNullOrEmpty(version))
                         {
-                            if (sophieVersionMap.ContainsKey(version)) version = sophieVersionMap[version];
+                            if (system.Contains(version) && sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
                         }
                     }
                 }
