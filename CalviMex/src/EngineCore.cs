@@ -1390,13 +1390,13 @@ namespace CalviMex
             }
         }
 
-        List<ListItem> FindDrivers(string provider = "dorvetro", string catelogName = null)
+        List<ListItem> FindDrivers(string provider = "dorvetro", string catalogName = null)
         {
             var rc = 0;
             var drivers = new List<ListItem>();
             var version = DriversVersion;
             string system = null;
-            if (catelogName == "RZSurround.cat")
+            if (catalogName == "RZSurround.cat")
             {
                 system = "1.6.8.42";
                 if (!string.IsNullOrEmpty(version))
@@ -1404,7 +1404,7 @@ namespace CalviMex
                     if (system.Contains(version) && sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
                 }
             }
-            else if (catelogName == "RZTHXSpatial.cat")
+            else if (catalogName == "RZTHXSpatial.cat")
             {
                 system = "1.2.25.26";
                 if (!string.IsNullOrEmpty(version))
@@ -1418,7 +1418,7 @@ namespace CalviMex
                 var infs = infInfoList.Distinct(new InfInfoDriverVerComparer());
                 // Provider and catalog checks are substring matches; the provider argument must be
                 // given in lower case.
-                foreach (var inf in infInfoList.Where(x => x.Provider.ToLower().Contains(provider) && (catelogName == null || x.CateglogFile.ToLower().Contains(catelogName.ToLower()))))
+                foreach (var inf in infInfoList.Where(x => x.Provider.ToLower().Contains(provider) && (catalogName == null || x.CatalogFile.ToLower().Contains(catalogName.ToLower()))))
                 {
                     if (!string.IsNullOrEmpty(version) && !inf.DriverVer.Contains(version)) continue;
                     drivers.Add(new ListItem() { ItemType = ItemType.Driver, Type = "Driver", Version = system ?? inf.DriverVer, Name = inf.OriginalInf ?? "", Details = $"Inf :         {Path.GetFileName(inf.PublishedInf)}\r\nDriver Date : {inf.DriverDate.ToShortDateString()}", InfInfo = inf, IsChecked = false });
@@ -1444,7 +1444,7 @@ namespace CalviMex
                     string[] lines = File.ReadAllLines(infFile);
                     var trimmedLines = lines.Select(line => line.Trim()).ToArray();
                     var providerFound = false;
-                    var categlogFileFound = false;
+                    var catalogFileFound = false;
                     var driverVerFound = false;
                     foreach (var line in trimmedLines)
                     {
@@ -1473,11 +1473,11 @@ namespace CalviMex
                         }
                         if (line.StartsWith("CatalogFile", StringComparison.OrdinalIgnoreCase))
                         {
-                            categlogFileFound = true;
-                            infInfo.CateglogFile = line.Split('=')[1].Replace("  ", " ").Trim(); ;
+                            catalogFileFound = true;
+                            infInfo.CatalogFile = line.Split('=')[1].Replace("  ", " ").Trim(); ;
                             // The original inf name is taken from the catalog name. For example,
                             // "foo .cat" gives "foo.inf".
-                            infInfo.OriginalInf = infInfo.CateglogFile.Replace(" ", "").Replace(".cat", ".inf").Trim();
+                            infInfo.OriginalInf = infInfo.CatalogFile.Replace(" ", "").Replace(".cat", ".inf").Trim();
                         }
                         if (line.StartsWith("DriverVer", StringComparison.OrdinalIgnoreCase))
                         {
@@ -1495,12 +1495,12 @@ namespace CalviMex
                                 }
                             }
                         }
-                        if (providerFound && categlogFileFound && driverVerFound)
+                        if (providerFound && catalogFileFound && driverVerFound)
                         {
                             break;
                         }
                     }
-                    if (providerFound && categlogFileFound && driverVerFound) infInfos.Add(infInfo);
+                    if (providerFound && catalogFileFound && driverVerFound) infInfos.Add(infInfo);
                 }
             }
 
@@ -1515,7 +1515,7 @@ namespace CalviMex
             Log.Write($"\nDeleting driver {Path.GetFileName(infInfo.PublishedInf)} => {infInfo.OriginalInf}", EventLogEntryType.Information);
             Log.Write($"{infInfo.Provider}", EventLogEntryType.Information);
             Log.Write($"{infInfo.DriverVerFull}", EventLogEntryType.Information);
-            Log.Write($"{infInfo.CateglogFile}\n", EventLogEntryType.Information);
+            Log.Write($"{infInfo.CatalogFile}\n", EventLogEntryType.Information);
             // pnputil takes the published oemN.inf name, not the original. /uninstall also removes
             // the driver from devices using it.
             exitCode = Utils.ExecuteProcess(folderPath, $"/delete-driver {Path.GetFileName(infInfo.PublishedInf)} /uninstall /force", workingDir, Utils.OutputDataReceived, Utils.ErrorDataReceived, waitForExit: true);
@@ -1817,7 +1817,7 @@ namespace CalviMex
             // one-element pipeline into a bare object, not an array. The result is deserialized as
             // a List, which needs an array. Zero devices gives empty output, and the method then
             // returns an empty list.
-            string command0 = $@"$devices = @();
+            string command = $@"$devices = @();
             $devices += Get-PnpDevice | Where-Object {{
                 ($_.InstanceId -like '*SWD\DRIVERENUM\*DORVETRO*' -or $_.Manufacturer -like 'DORVETRO*' -or $_.Manufacturer -eq '(Generic USB Audio)' -or $_.Class -eq 'MEDIA')
             }} | ForEach-Object {{
@@ -1843,7 +1843,7 @@ namespace CalviMex
                 $devices | ConvertTo-Json -Depth 10;
             }}";
             var deviceList = new List<PnpDeviceInfo>();
-            var result = ExecutePS(command0);
+            var result = ExecutePS(command);
             if (!string.IsNullOrEmpty(result))
             {
                 devices = JsonConvert.DeserializeObject<List<PnpDeviceInfo>>(result);
@@ -1934,7 +1934,7 @@ namespace CalviMex
         List<PnpDeviceInfo> EnumSophieDevices()
         {
             List<PnpDeviceInfo> devices = new List<PnpDeviceInfo>();
-            string command0 = $@"$devices = @();
+            string command = $@"$devices = @();
             $devices += Get-PnpDevice | Where-Object {{
                 ($_.Manufacturer -like 'Ixtelin*' -and ($_.HardwareID -like 'ROOT\RZSurround' -or $_.HardwareID -like 'ROOT\RZTHXSpatial'))
             }} | ForEach-Object {{
@@ -1960,7 +1960,7 @@ namespace CalviMex
                 $devices | ConvertTo-Json -Depth 10;
             }}";
             var deviceList = new List<PnpDeviceInfo>();
-            var result = ExecutePS(command0);
+            var result = ExecutePS(command);
             if (!string.IsNullOrEmpty(result))
             {
                 devices = JsonConvert.DeserializeObject<List<PnpDeviceInfo>>(result);
@@ -2026,10 +2026,10 @@ namespace CalviMex
             return devices;
         }
 
-        List<PnpDeviceInfo> EnumDevicesXX()
+        List<PnpDeviceInfo> EnumPhantomAndPresentDevices()
         {
             List<PnpDeviceInfo> devices = new List<PnpDeviceInfo>();
-            string command0 = $@"$devices = @();
+            string command = $@"$devices = @();
 $devices += Get-PnpDevice | Where-Object {{($_.InstanceId -like '*SWD\DRIVERENUM\*DORVETRO*' -or $_.Manufacturer -eq '(Generic USB Audio)') -and $_.Problem -eq 'CM_PROB_PHANTOM'}} | 
 ForEach-Object {{
     $device = $_;
@@ -2064,7 +2064,7 @@ ForEach-Object {{
     }}
 }} | Sort-Object -Property FriendlyName,Class;
 $devices | ConvertTo-Json;";
-            var result = ExecutePS(command0);
+            var result = ExecutePS(command);
             if (!string.IsNullOrEmpty(result))
             {
                 devices = JsonConvert.DeserializeObject<List<PnpDeviceInfo>>(result);
@@ -2088,14 +2088,14 @@ $devices | ConvertTo-Json;";
             return devices;
         }
 
-        List<PnpDeviceInfo> EnumDevicesX(string manufacturer, bool phantomDevices)
+        List<PnpDeviceInfo> EnumManufacturerDevices(string manufacturer, bool phantomDevices)
         {
             List<PnpDeviceInfo> devices = new List<PnpDeviceInfo>();
             // Single quotes are doubled and double quotes dropped so the manufacturer stays inside
             // the quoted PowerShell patterns.
             var safeManufacturer = manufacturer?.Replace("'", "''").Replace("\"", "");
-            string command0 = null;
-            if (phantomDevices) command0 = $@"Get-PnpDevice | 
+            string command = null;
+            if (phantomDevices) command = $@"Get-PnpDevice | 
 Where-Object {{($_.InstanceId -like '*SWD\DRIVERENUM\*{safeManufacturer}*' -or $_.Manufacturer -eq '(Generic USB Audio)') -and $_.Problem -eq 'CM_PROB_PHANTOM'}} | 
 ForEach-Object {{
     $device = $_;
@@ -2107,7 +2107,7 @@ ForEach-Object {{
         DriverVersion = $driverVersion.Data;
     }}
 }} | Sort-Object -Property FriendlyName,Class;";
-            else command0 = $@"Get-PnpDevice | 
+            else command = $@"Get-PnpDevice | 
 Where-Object {{($_.InstanceId -like '*SWD\DRIVERENUM\*{safeManufacturer}*' -or $_.Manufacturer -like '{safeManufacturer}*') -and $_.Problem -ne 'CM_PROB_PHANTOM'}} |
 ForEach-Object {{
     $device = $_;
@@ -2119,7 +2119,7 @@ ForEach-Object {{
         DriverVersion = $driverVersion.Data;
     }}
 }} | Sort-Object -Property FriendlyName,Class;";
-            var result = ExecutePS(command0);
+            var result = ExecutePS(command);
             if (!string.IsNullOrEmpty(result)) devices = JsonConvert.DeserializeObject<List<PnpDeviceInfo>>(result);
 
             // No output leaves the empty list, and null deserialization output throws here.

@@ -629,14 +629,14 @@ namespace WinUtils
 
 			foreach (var device in matchingDevices)
 			{
-				string oriinalInf = DORVETRO.Inf.Inf.GetDriverStoreName(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", device.DriverInfPath));
-				if (oriinalInf != null)
-					oriinalInf = Path.GetFileNameWithoutExtension(oriinalInf).ToUpper() + Path.GetExtension(oriinalInf);
+				string originalInf = DORVETRO.Inf.Inf.GetDriverStoreName(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", device.DriverInfPath));
+				if (originalInf != null)
+					originalInf = Path.GetFileNameWithoutExtension(originalInf).ToUpper() + Path.GetExtension(originalInf);
 
 				deviceInfo.Add(new DeviceInfo
 				{
 					PublishedInf = device.DriverInfPath,
-					OriginalInf = oriinalInf,
+					OriginalInf = originalInf,
 					InstanceId = device.InstanceID,
 					FriendlyName = device.FriendlyName,
 					DriverVersion = device.Version,
@@ -851,7 +851,7 @@ namespace WinUtils
 			public string PublishedInf { get; set; }
 			public string OriginalInf { get; set; }
 			public string Provider { get; set; }
-			public string CateglogFile { get; set; }
+			public string CatalogFile { get; set; }
 			public string DriverVerFull { get; set; }
 			public string DriverVer { get; set; }
 			public DateTime DriverDate { get; set; }
@@ -930,11 +930,11 @@ namespace WinUtils
 							{
 								validCatalog = true;
 								/// Get catalogFile as an check
-								inf.CateglogFile = line.Split('=')[1].Replace("  ", " ").Trim();
+								inf.CatalogFile = line.Split('=')[1].Replace("  ", " ").Trim();
 								// The original INF name comes from the catalog name with ".cat"
 								// changed to ".inf", e.g. "thxhdaudio.cat" gives "thxhdaudio.inf".
 								// This holds only when both files share a base name.
-								inf.OriginalInf = inf.CateglogFile.Replace(" ", "").Replace(".cat", ".inf").Trim();
+								inf.OriginalInf = inf.CatalogFile.Replace(" ", "").Replace(".cat", ".inf").Trim();
 							}
 
 							/// Check driver version
@@ -1162,7 +1162,7 @@ namespace WinUtils
 			.ToList();
 
 			Console.WriteLine("dorvetro_devices:");
-			ShowDeivceInfo(dorvetroDevices);
+			ShowDeviceInfo(dorvetroDevices);
 
 			/// DORVETRO APO
 			var dorvetroApoDevices = DORVETRO.CM.DeviceClass.AudioProcessingObject.Devices
@@ -1170,7 +1170,7 @@ namespace WinUtils
 			.ToList();
 
 			Console.WriteLine("dorvetro_apo_devices:");
-			ShowDeivceInfo(dorvetroApoDevices);
+			ShowDeviceInfo(dorvetroApoDevices);
 
 			/// DORVETRO Sw
 			var dorvetroSwDevices = DORVETRO.CM.DeviceClass.SoftwareComponent.Devices
@@ -1178,10 +1178,10 @@ namespace WinUtils
 			.ToList();
 
 			Console.WriteLine("dorvetro_sw_devices:");
-			ShowDeivceInfo(dorvetroSwDevices);
+			ShowDeviceInfo(dorvetroSwDevices);
 		}
 
-		static void ShowDeivceInfo(List<DeviceNode> devices)
+		static void ShowDeviceInfo(List<DeviceNode> devices)
 		{
 			foreach (DeviceNode device in devices)
 			{
@@ -3180,10 +3180,10 @@ namespace WinUtils
 					if (key != null)
 					{
 						// The boot options hold TESTSIGNING when test signing is on.
-						var buildKeyValue = key.GetValue("SystemStartOptions");
-						if (buildKeyValue != null)
+						var startOptions = key.GetValue("SystemStartOptions");
+						if (startOptions != null)
 						{
-							if (buildKeyValue.ToString().Contains("TEST"))
+							if (startOptions.ToString().Contains("TEST"))
 							{
 								return true;
 							}
