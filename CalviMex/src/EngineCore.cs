@@ -591,7 +591,6 @@ namespace CalviMex
 
         List<ListItem> FindAppxPackages(string name, bool exact)
         {
-            var ver = 0;
             var packages = new List<ListItem>();
             try
             {
@@ -1281,7 +1280,7 @@ namespace CalviMex
 
             // 3010 is the reboot-required success code; it is counted as a reboot request, not a
             // failure.
-            if (ExitCode == 3010) RebootNeeded = true;
+            if (ExitCode == ERROR_SUCCESS_REBOOT_REQUIRED) RebootNeeded = true;
 
             return ExitCode;
         }
@@ -1392,7 +1391,6 @@ namespace CalviMex
 
         List<ListItem> FindDrivers(string provider = "dorvetro", string catalogName = null)
         {
-            var rc = 0;
             var drivers = new List<ListItem>();
             var version = DriversVersion;
             string system = null;
@@ -1468,13 +1466,13 @@ namespace CalviMex
                             else if (searchString == null || line.ToLower().Contains(searchString.ToLower()))
                             {
                                 providerFound = true;
-                                infInfo.Provider = line.Split('=')[1].Replace("  ", " ").Replace("\"", "").Trim(); ;
+                                infInfo.Provider = line.Split('=')[1].Replace("  ", " ").Replace("\"", "").Trim();
                             }
                         }
                         if (line.StartsWith("CatalogFile", StringComparison.OrdinalIgnoreCase))
                         {
                             catalogFileFound = true;
-                            infInfo.CatalogFile = line.Split('=')[1].Replace("  ", " ").Trim(); ;
+                            infInfo.CatalogFile = line.Split('=')[1].Replace("  ", " ").Trim();
                             // The original inf name is taken from the catalog name. For example,
                             // "foo .cat" gives "foo.inf".
                             infInfo.OriginalInf = infInfo.CatalogFile.Replace(" ", "").Replace(".cat", ".inf").Trim();
@@ -2128,8 +2126,7 @@ ForEach-Object {{
 
         string ExecutePS(string command)
         {
-            int exitCode = 0;
-            return ExecutePS(command, out exitCode);
+            return ExecutePS(command, out _);
         }
 
         string ExecutePS(string command, out int exitCode)

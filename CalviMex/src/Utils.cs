@@ -48,9 +48,7 @@ namespace CalviMex
             var resourceNames = executingAssembly.GetManifestResourceNames();
 
             //get the matching names in the list
-            List<string> l = resourceNames.Where(name => name.Contains(dirName)).ToList();
-
-            return l;
+            return resourceNames.Where(name => name.Contains(dirName)).ToList();
         }
 
         public static int ExecuteProcess(string exePath, string exeArgs, string workingDir, DataReceivedDelegate outputDataFunction = null, DataReceivedDelegate errorDataFunction = null, bool waitForExit = true)
@@ -517,8 +515,7 @@ namespace CalviMex
                 sb.AppendLine(key + " :" + new string(' ', padCount + 1) + val);
             }
 
-            string r = sb.ToString().TrimEnd();
-            return r;
+            return sb.ToString().TrimEnd();
         }
 
     }

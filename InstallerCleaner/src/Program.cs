@@ -418,8 +418,7 @@ namespace InstallerCleaner
             AddWindowsInstallerProducts(results, filterPattern);
 
             // sort by DisplayName for nicer UI
-            var ordered = results.OrderBy(r => r.DisplayName, StringComparer.OrdinalIgnoreCase).ToList();
-            return ordered;
+            return results.OrderBy(r => r.DisplayName, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         private static void AddWindowsInstallerProducts(List<ProductInfo> results, string filterPattern)
@@ -1151,8 +1150,7 @@ namespace InstallerCleaner
             }
 
             // Dedup and return
-            var unique = results.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            return unique;
+            return results.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         private static string NormalizeGuid(string guid)

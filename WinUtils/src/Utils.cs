@@ -719,8 +719,7 @@ namespace WinUtils
 
 			// Validate powershell path contains system32 folder (@pwshPath)
 			int exitCode = ExecProcess("powershell.exe", $"-NoProfile -ExecutionPolicy ByPass -Command \"& {{ $psPath = (Get-Command powershell).Definition; Write-Output \\\"pwshPath:$psPath\\\"; if($psPath.ToLower().Contains('{sysFolder.ToLower()}')) {{ exit 0 }} else {{ exit 1 }} }}\"", sysFolder, null, null, true);
-			bool pwshPathValid = exitCode == 0;
-			return pwshPathValid;
+			return exitCode == 0;
 		}
 		/// <summary>
 		/// Runs a PowerShell command with the path found by pwshPathValid and returns its stdout.
@@ -952,7 +951,7 @@ namespace WinUtils
 									{
 										/// Extract date and version
 										inf.DriverDate = DateTime.Parse(driverVerSplit[0].Trim(), CultureInfo.InvariantCulture);
-										inf.DriverVer = driverVerSplit[1].Trim(); ;
+										inf.DriverVer = driverVerSplit[1].Trim();
 									}
 								}
 							}
