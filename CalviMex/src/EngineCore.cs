@@ -1062,7 +1062,7 @@ namespace CalviMex
         List<ListItem> FindInstallersV1(string pidsearch = "all")
         {
             var appItems = new List<ListItem>();
-            var temppath = "";
+            var installDir = "";
             List<string> resources = Utils.GetEmbeddedResourceNames("THXUSBAPOV1Uninstallers");
             // Fixed legacy product ids. Each is listed only when its InstallDir is recorded under
             // the 32-bit Ixtelin key and an embedded uninstaller name contains the id.
@@ -1072,8 +1072,8 @@ namespace CalviMex
                 var pid = pids[i];
                 if (pidsearch.ToLower() == "all" || pidsearch == pid)
                 {
-                    temppath = GetInstallDir($"APO{pid}Drv");
-                    if (temppath != null)
+                    installDir = GetInstallDir($"APO{pid}Drv");
+                    if (installDir != null)
                     {
                         string resourceName = resources.Where(x => x.Contains(pid)).FirstOrDefault();
                         if (resourceName != null) appItems.Add(new ListItem() { ItemType = ItemType.APOV1Installer, Type = $"USB V1 Legacy APO Installer", Product = "GaldatixAPO", Version = "1.0.0.0", Name = $"DORVETRO Spatial Audio USB 1532" + pid, BundlePath = resourceName, UninstallArgs = "/S", DisplayName = "DORVETRO Spatial Audio USB 1532" + pid, BundleVersion = "1.0.0.0", Id = pid, IsChecked = false });
@@ -1085,14 +1085,14 @@ namespace CalviMex
             // least one APO item matched the given product id.
             if (pidsearch.ToLower() == "all" || appItems.Count > 0)
             {
-                temppath = GetInstallDir($"DORVETROService");
-                if (temppath != null)
+                installDir = GetInstallDir($"DORVETROService");
+                if (installDir != null)
                 {
                     appItems.Add(new ListItem() { Type = $"USB V1 Legacy SVC Installer", Product = "GaldatixAPO", Version = "1.0.0.0", Name = $"DORVETRO Spatial Audio Service", BundlePath = "DORVETROServiceUnistall.exe", UninstallArgs = "/S", DisplayName = "DORVETRO Spatial Audio Service", BundleVersion = "1.0.0.0", Id = "SVC", IsChecked = false });
                 }
 
-                temppath = GetInstallDir($"THXVAD");
-                if (temppath != null)
+                installDir = GetInstallDir($"THXVAD");
+                if (installDir != null)
                 {
                     appItems.Add(new ListItem() { Type = $"USB V1 Legacy VAD Installer", Product = "GaldatixAPO", Version = "1.0.0.0", Name = $"DORVETRO Spatial Audio VAD", BundlePath = "THXVADUninstall.exe", UninstallArgs = "/S", DisplayName = "DORVETRO Spatial Audio VAD", BundleVersion = "1.0.0.0", Id = "VAD", IsChecked = false });
                 }
@@ -1393,21 +1393,21 @@ namespace CalviMex
         {
             var drivers = new List<ListItem>();
             var version = DriversVersion;
-            string system = null;
+            string sophieVersion = null;
             if (catalogName == "RZSurround.cat")
             {
-                system = "1.6.8.42";
+                sophieVersion = "1.6.8.42";
                 if (!string.IsNullOrEmpty(version))
                 {
-                    if (system.Contains(version) && sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
+                    if (sophieVersion.Contains(version) && sophieVersionMap.ContainsKey(sophieVersion)) version = sophieVersionMap[sophieVersion];
                 }
             }
             else if (catalogName == "RZTHXSpatial.cat")
             {
-                system = "1.2.25.26";
+                sophieVersion = "1.2.25.26";
                 if (!string.IsNullOrEmpty(version))
                 {
-                    if (system.Contains(version) && sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
+                    if (sophieVersion.Contains(version) && sophieVersionMap.ContainsKey(sophieVersion)) version = sophieVersionMap[sophieVersion];
                 }
             }
             if (infInfoList.Count > 0)
@@ -1419,7 +1419,7 @@ namespace CalviMex
                 foreach (var inf in infInfoList.Where(x => x.Provider.ToLower().Contains(provider) && (catalogName == null || x.CatalogFile.ToLower().Contains(catalogName.ToLower()))))
                 {
                     if (!string.IsNullOrEmpty(version) && !inf.DriverVer.Contains(version)) continue;
-                    drivers.Add(new ListItem() { ItemType = ItemType.Driver, Type = "Driver", Version = system ?? inf.DriverVer, Name = inf.OriginalInf ?? "", Details = $"Inf :         {Path.GetFileName(inf.PublishedInf)}\r\nDriver Date : {inf.DriverDate.ToShortDateString()}", InfInfo = inf, IsChecked = false });
+                    drivers.Add(new ListItem() { ItemType = ItemType.Driver, Type = "Driver", Version = sophieVersion ?? inf.DriverVer, Name = inf.OriginalInf ?? "", Details = $"Inf :         {Path.GetFileName(inf.PublishedInf)}\r\nDriver Date : {inf.DriverDate.ToShortDateString()}", InfInfo = inf, IsChecked = false });
                 }
             }
 
@@ -1508,7 +1508,7 @@ namespace CalviMex
         public int DeleteDriver(InfInfo infInfo)
         {
             int exitCode = 0;
-            string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "pnputil.exe");
+            string pnputilPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "pnputil.exe");
             string workingDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF");
             Log.Write($"\nDeleting driver {Path.GetFileName(infInfo.PublishedInf)} => {infInfo.OriginalInf}", EventLogEntryType.Information);
             Log.Write($"{infInfo.Provider}", EventLogEntryType.Information);
@@ -1516,7 +1516,7 @@ namespace CalviMex
             Log.Write($"{infInfo.CatalogFile}\n", EventLogEntryType.Information);
             // pnputil takes the published oemN.inf name, not the original. /uninstall also removes
             // the driver from devices using it.
-            exitCode = Utils.ExecuteProcess(folderPath, $"/delete-driver {Path.GetFileName(infInfo.PublishedInf)} /uninstall /force", workingDir, Utils.OutputDataReceived, Utils.ErrorDataReceived, waitForExit: true);
+            exitCode = Utils.ExecuteProcess(pnputilPath, $"/delete-driver {Path.GetFileName(infInfo.PublishedInf)} /uninstall /force", workingDir, Utils.OutputDataReceived, Utils.ErrorDataReceived, waitForExit: true);
             Log.Write($"{Utils.OutputData}", EventLogEntryType.Information);
             Log.Write($"{Utils.ErrorData}", EventLogEntryType.Information);
             Log.Write($"pnputil exitCode:{exitCode}", EventLogEntryType.Information);
@@ -1539,25 +1539,25 @@ namespace CalviMex
             foreach (var device in deviceList)
             {
                 var version = DevicesVersion;
-                string system = null;
+                string sophieVersion = null;
                 // The Sophie version mapping applies only when VAD search is on and Sophie is
                 // included.
                 if (VADInstall && (VADName == null || VADName.ToLower() == "all" || VADName.ToLower() == "sophie"))
                 {
                     if ((device.OriginalInf != null && device.OriginalInf.Contains("RZSurround.inf")))
                     {
-                        system = "1.6.8.42";
+                        sophieVersion = "1.6.8.42";
                         if (!string.IsNullOrEmpty(version))
                         {
-                            if (system.Contains(version) && sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
+                            if (sophieVersion.Contains(version) && sophieVersionMap.ContainsKey(sophieVersion)) version = sophieVersionMap[sophieVersion];
                         }
                     }
                     else if ((device.OriginalInf != null && device.OriginalInf.Contains("RZTHXSpatial.inf")))
                     {
-                        system = "1.2.25.26";
+                        sophieVersion = "1.2.25.26";
                         if (!string.IsNullOrEmpty(version))
                         {
-                            if (system.Contains(version) && sophieVersionMap.ContainsKey(system)) version = sophieVersionMap[system];
+                            if (sophieVersion.Contains(version) && sophieVersionMap.ContainsKey(sophieVersion)) version = sophieVersionMap[sophieVersion];
                         }
                     }
                 }
@@ -1575,7 +1575,7 @@ namespace CalviMex
                 }
                 // System devices, those with a DORVETRO or Ixtelin extension inf, are listed but
                 // marked as not removable.
-                items.Add(new ListItem() { ItemType = ItemType.Device, Type = "Device", Version = system ?? device.DriverVersion, Name = device.Data.FriendlyName ?? "", Details = details, PnpDeviceInfo = device, IsChecked = false, AllowRemove = !device.SystemDevice });
+                items.Add(new ListItem() { ItemType = ItemType.Device, Type = "Device", Version = sophieVersion ?? device.DriverVersion, Name = device.Data.FriendlyName ?? "", Details = details, PnpDeviceInfo = device, IsChecked = false, AllowRemove = !device.SystemDevice });
             }
 
             return items;
@@ -1772,7 +1772,7 @@ namespace CalviMex
         public int RemoveDevice(PnpDeviceInfo pnpDeviceInfo)
         {
             ExitCode = 0;
-            string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "pnputil.exe");
+            string pnputilPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "pnputil.exe");
             string workingDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF");
             Log.Write($"\nRemoving device {pnpDeviceInfo.Data.FriendlyName}", EventLogEntryType.Information);
             Log.Write($"{pnpDeviceInfo.Data.InstanceId}", EventLogEntryType.Information);
@@ -1781,7 +1781,7 @@ namespace CalviMex
             Log.Write($"{pnpDeviceInfo.OriginalInf}\n", EventLogEntryType.Information);
             // The device is removed by its instance id. pnputil reports 3010 when a reboot is
             // needed.
-            ExitCode = Utils.ExecuteProcess(folderPath, $"/remove-device /instanceId \"{pnpDeviceInfo.Data.InstanceId}\"", workingDir, Utils.OutputDataReceived, Utils.ErrorDataReceived, waitForExit: true);
+            ExitCode = Utils.ExecuteProcess(pnputilPath, $"/remove-device /instanceId \"{pnpDeviceInfo.Data.InstanceId}\"", workingDir, Utils.OutputDataReceived, Utils.ErrorDataReceived, waitForExit: true);
             Log.Write($"{Utils.OutputData}", EventLogEntryType.Information);
             Log.Write($"{Utils.ErrorData}", EventLogEntryType.Information);
             Log.Write($"pnputil exitCode:{ExitCode}", EventLogEntryType.Information);
@@ -1794,11 +1794,11 @@ namespace CalviMex
         public int RescanDevices()
         {
             ExitCode = 0;
-            string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "pnputil.exe");
+            string pnputilPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "pnputil.exe");
             string workingDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF");
             Log.Write($"\nRescanning devices", EventLogEntryType.Information);
             // A rescan lets PnP rediscover hardware after devices and drivers have been removed.
-            ExitCode = Utils.ExecuteProcess(folderPath, $"/scan-devices", workingDir, Utils.OutputDataReceived, Utils.ErrorDataReceived, waitForExit: true);
+            ExitCode = Utils.ExecuteProcess(pnputilPath, $"/scan-devices", workingDir, Utils.OutputDataReceived, Utils.ErrorDataReceived, waitForExit: true);
             Log.Write($"{Utils.OutputData}", EventLogEntryType.Information);
             Log.Write($"{Utils.ErrorData}", EventLogEntryType.Information);
             Log.Write($"pnputil exitCode:{ExitCode}", EventLogEntryType.Information);

@@ -562,19 +562,19 @@ namespace WinUtils
 		{
 			DORVETRO.CM.PropertyKey.Factory = DORVETRO.PKEY.PropertyKey.DORVETROFactory;
 
-			string oemInfPath = null;
+			string originalInfPath = null;
 			try
 			{
 				// The published name such as oem7.inf is resolved under %windir%\INF. Any failure
 				// is logged and null is returned instead of throwing.
-				oemInfPath = DORVETRO.Inf.Inf.GetDriverStoreName(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", oemInf));
+				originalInfPath = DORVETRO.Inf.Inf.GetDriverStoreName(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", oemInf));
 			}
 			catch (Exception ex)
 			{
 				logWrite($"Warning: GetOriginalInf({oemInf})\n{ex}");
 			}
 
-			return oemInfPath;
+			return originalInfPath;
 		}
 
 		/// <summary>
@@ -1051,13 +1051,13 @@ namespace WinUtils
 				/// Handle Parent Device with DORVETRO Inf
 				if (deviceToRemove.DriverProvider.Contains("DORVETRO"))
 				{
-					string publishedName = DORVETRO.Inf.Inf.GetDriverStoreName(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", deviceToRemove.DriverInfPath));
-					if (publishedName is not null)
+					string originalName = DORVETRO.Inf.Inf.GetDriverStoreName(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", deviceToRemove.DriverInfPath));
+					if (originalName is not null)
 					{
-						publishedName = Path.GetFileName(publishedName);
+						originalName = Path.GetFileName(originalName);
 						// safeInfs is keyed by the published INF, which two nodes can share, e.g. two
 						// children on one driver package.
-						safeInfs[deviceToRemove.DriverInfPath] = publishedName;
+						safeInfs[deviceToRemove.DriverInfPath] = originalName;
 					}
 				}
 
@@ -1099,11 +1099,11 @@ namespace WinUtils
 					/// nontDorvetroChildren == 0, not dependancy found, we can safely remove the device
 					else
 					{
-						string publishedName = DORVETRO.Inf.Inf.GetDriverStoreName(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", child.DriverInfPath));
-						if (publishedName is not null)
+						string originalName = DORVETRO.Inf.Inf.GetDriverStoreName(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", child.DriverInfPath));
+						if (originalName is not null)
 						{
-							publishedName = Path.GetFileName(publishedName);
-							safeInfs[child.DriverInfPath] = publishedName;
+							originalName = Path.GetFileName(originalName);
+							safeInfs[child.DriverInfPath] = originalName;
 						}
 					}
 
@@ -1132,12 +1132,12 @@ namespace WinUtils
 					},
 					UnsafeToRemove = unsafeToRemove.Select(kvp =>
 					{
-						string publishedName = DORVETRO.Inf.Inf.GetDriverStoreName(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", kvp.Key));
-						if (publishedName is not null) publishedName = Path.GetFileName(publishedName);
+						string originalName = DORVETRO.Inf.Inf.GetDriverStoreName(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", kvp.Key));
+						if (originalName is not null) originalName = Path.GetFileName(originalName);
 						var unsafeItems = new UnSafeUninstallItemsJson
 						{
 							Driver = kvp.Key,
-							OriginalName = publishedName,
+							OriginalName = originalName,
 							Devices = kvp.Value.Select(device => device.Parent.InstanceID).ToList()
 						};
 						return unsafeItems;
